@@ -1,0 +1,3 @@
+namespace LanveLin.Core;
+
+public enum WorkspaceActivationMode { Empty, PromptRequired, ContinueExisting, SessionEmpty }
