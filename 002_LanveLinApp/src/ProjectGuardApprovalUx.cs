@@ -22,6 +22,12 @@ internal static class ProjectGuardApprovalUx
             or AuthorityOperation.KnowledgePackageRead or AuthorityOperation.KnowledgePackageWrite
             or AuthorityOperation.ModelFileRead or AuthorityOperation.ModelCacheWrite or AuthorityOperation.ModelDownload
             or AuthorityOperation.ModelActivate or AuthorityOperation.ModelRuntimeLaunch or AuthorityOperation.ModelLoopbackConnect
+            or AuthorityOperation.Read
+            or AuthorityOperation.ModelArtifactReplace
+            or AuthorityOperation.ProjectGitInspect
+            or AuthorityOperation.GitCommit
+            or AuthorityOperation.NetworkEgress
+            or AuthorityOperation.ConfigurationWrite
             or AuthorityOperation.DocumentImport or AuthorityOperation.DocumentExport or AuthorityOperation.DocumentDelete => true,
         _ => throw new InvalidDataException("PROJECTGUARD_OPERATION_UNCLASSIFIED")
     };
