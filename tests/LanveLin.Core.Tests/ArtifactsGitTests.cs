@@ -1,0 +1,151 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using LanveLin.Core;
+using Xunit;
+
+namespace LanveLin.Core.Tests;
+
+public sealed class ArtifactsGitTests : IDisposable
+{
+    private static readonly HttpClient Http = new();
+    private readonly string _root = Directory.CreateTempSubdirectory("lanvelin-art-").FullName;
+    private readonly CancellationToken _ct = CancellationToken.None;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    [Fact]
+    public async Task Git_commits_staged_changes_with_the_author_inspects_and_clones_into_Projects()
+    {
+        string repo = Path.Combine(_root, "repo");
+        Directory.CreateDirectory(repo);
+        Git(repo, "init", "-q", "-b", "main");
+        Git(repo, "remote", "add", "origin", "https://github.com/octo/app.git");
+        File.WriteAllText(Path.Combine(repo, "a.txt"), "one");
+        Git(repo, "add", "a.txt");
+        var git = new SyrinexGitService(repo);
+        await git.MutateAsync(SyrinexGitMutationKind.Commit, "First change", "Ada Lovelace", "ada@example.test", _ct);
+        Assert.Equal("Ada Lovelace <ada@example.test> First change", Git(repo, "log", "-1", "--format=%an <%ae> %s"));
+        Assert.Equal(new SyrinexGitIdentity(true, "https://github.com/octo/app.git", "main"), await git.InspectAsync(_ct));
+        // Nothing staged any more: git refuses, and so does the service.
+        Assert.Equal("GIT_COMMIT_FAILED", (await Assert.ThrowsAsync<InvalidOperationException>(() => git.MutateAsync(SyrinexGitMutationKind.Commit, "Again", "Ada", "ada@example.test", _ct))).Message);
+
+        string projects = Path.Combine(_root, "Projects");
+        string clone = await SyrinexGitService.CloneAsync(repo, projects, null, _ct);
+        Assert.Equal(Path.Combine(projects, "repo"), clone);
+        Assert.Equal("one", File.ReadAllText(Path.Combine(clone, "a.txt")));
+        Assert.Equal("GIT_CLONE_TARGET_EXISTS", (await Assert.ThrowsAsync<IOException>(() => SyrinexGitService.CloneAsync(repo, projects, null, _ct))).Message);
+    }
+
+    [Fact]
+    public async Task Git_refuses_a_folder_that_is_no_repository_and_empty_authors()
+    {
+        // The temp folder may sit inside some other repository: only the root's own .git counts.
+        var git = new SyrinexGitService(_root);
+        Assert.False((await git.InspectAsync(_ct)).IsRepository);
+        Assert.Equal("GIT_REPOSITORY_REQUIRED", (await Assert.ThrowsAsync<InvalidOperationException>(() => git.MutateAsync(SyrinexGitMutationKind.Commit, "m", "a", "a@b", _ct))).Message);
+        Git(_root, "init", "-q");
+        Assert.Equal("GIT_COMMIT_INPUT_INVALID", (await Assert.ThrowsAsync<InvalidDataException>(() => git.MutateAsync(SyrinexGitMutationKind.Commit, "m", "a", " ", _ct))).Message);
+    }
+
+    [Theory]
+    [InlineData("https://github.com/octo/app.git", null)]
+    [InlineData("git@github.com:octo/app.git", "GITHUB_REMOTE_NOT_HTTPS")]
+    [InlineData("https://gitlab.com/octo/app.git", "GITHUB_REMOTE_NOT_GITHUB")]
+    [InlineData("https://ghp_secret@github.com/octo/app.git", "GITHUB_REMOTE_CREDENTIALS_REFUSED")]
+    [InlineData("https://github.com/octo", "GITHUB_REMOTE_IDENTITY_INVALID")]
+    public void ValidateGitHubRemote_accepts_only_https_github_repositories(string remote, string? code)
+    {
+        if (code is null) Assert.Equal("github.com", SyrinexGitService.ValidateGitHubRemote(remote).Host);
+        else Assert.Equal(code, Assert.Throws<InvalidDataException>(() => SyrinexGitService.ValidateGitHubRemote(remote)).Message);
+    }
+
+    [Fact]
+    public void ChangeProposal_parses_into_a_change_set_inside_the_project()
+    {
+        var project = new ProjectWorkspace(_root);
+        Assert.Contains("\"files\"", CodingChangeProposalParser.StructuredInstruction());
+        var set = CodingChangeProposalParser.Parse("Here it is:\n```json\n{\"files\":[{\"path\":\"src/a.cs\",\"content\":\"class A {}\"},{\"path\":\"./b.md\",\"content\":\"# B\"}]}\n```",
+            project, "provider.llamacpp", "model.chat");
+        Assert.Equal(new[] { Path.Combine("src", "a.cs"), "b.md" }, set.Files.Select(x => x.RelativePath));
+        Assert.Equal(("class A {}", "provider.llamacpp", "model.chat"), (set.Files[0].ProposedContent, set.ProviderId, set.ModelId));
+    }
+
+    [Theory]
+    [InlineData("{\"files\":[{\"path\":\"../escape.txt\",\"content\":\"x\"}]}", "PROJECT_PATH_OUTSIDE_ROOT")]
+    [InlineData("I changed nothing.", "CHANGE_PROPOSAL_MALFORMED")]
+    [InlineData("{\"files\":[{\"path\":\"a.txt\"}]}", "CHANGE_PROPOSAL_MALFORMED")]
+    [InlineData("{\"files\":[{\"path\":\"a.txt\",\"content\":\"1\"},{\"path\":\"A.txt\",\"content\":\"2\"}]}", "CHANGE_PROPOSAL_DUPLICATE_PATH")]
+    [InlineData("{\"files\":[]}", "CHANGE_PROPOSAL_EMPTY")]
+    public void ChangeProposal_refuses_escaping_and_malformed_proposals(string output, string code)
+    {
+        var error = Record.Exception(() => CodingChangeProposalParser.Parse(output, new ProjectWorkspace(_root), "p", "m"));
+        Assert.Equal(code, error?.Message);
+    }
+
+    [Fact]
+    public async Task GitHub_device_sign_in_lists_repositories_and_opens_a_pull_request()
+    {
+        using var standIn = GitHubStandIn.Start();
+        var registration = new SyrinexGitHubRegistration("Iv1.test") { WebBaseUri = standIn.Base, ApiBaseUri = standIn.Base };
+        var vault = new Dictionary<string, string>();
+        var client = new SyrinexGitHubClient(Http, (reference, secret, _) => { vault[reference] = secret; return Task.CompletedTask; },
+            (reference, _) => Task.FromResult(vault.TryGetValue(reference, out var secret) ? secret : ""));
+        Assert.Equal("GITHUB_SIGN_IN_REQUIRED", (await Assert.ThrowsAsync<UnauthorizedAccessException>(() => client.ListRepositoriesAsync(registration, _ct))).Message);
+
+        var code = await client.StartDeviceFlowAsync(registration, _ct);
+        var signIn = client.CompleteDeviceFlowAsync(registration, code, _ct);
+        // The user enters the code at the verification address while the client polls.
+        await Task.Delay(1500);
+        (await Http.PostAsync(code.VerificationUri, new FormUrlEncodedContent(new Dictionary<string, string> { ["user_code"] = code.UserCode, ["login"] = "octo" }))).EnsureSuccessStatusCode();
+        var session = await signIn;
+        Assert.Equal(("octo", registration.TokenReference), (session.Login, session.TokenReference));
+
+        using var create = new HttpRequestMessage(HttpMethod.Post, new Uri(standIn.Base, "user/repos")) { Content = JsonContent.Create(new { name = "app", @private = true }) };
+        create.Headers.Authorization = new AuthenticationHeaderValue("Bearer", vault[session.TokenReference]);
+        (await Http.SendAsync(create)).EnsureSuccessStatusCode();
+        var repository = Assert.Single(await client.ListRepositoriesAsync(registration, _ct));
+        Assert.Equal(("octo/app", true), (repository.FullName, repository.Private));
+
+        var url = await client.CreatePullRequestAsync(registration, "octo", "app", "Reviewed change", "feature", "main", "body", _ct);
+        Assert.Equal(new Uri(standIn.Base, "octo/app/pull/1"), url);
+        Assert.Equal("GITHUB_REQUEST_FAILED_404", (await Assert.ThrowsAsync<HttpRequestException>(() => client.CreatePullRequestAsync(registration, "octo", "missing", "t", "feature", "main", "b", _ct))).Message);
+    }
+
+    private static string Git(string dir, params string[] args)
+    {
+        var psi = new ProcessStartInfo("git") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
+        foreach (string arg in args) psi.ArgumentList.Add(arg);
+        using var process = Process.Start(psi)!;
+        string output = process.StandardOutput.ReadToEnd().Trim();
+        process.WaitForExit();
+        return output;
+    }
+
+    private sealed class GitHubStandIn(Process process, Uri address) : IDisposable
+    {
+        public Uri Base { get; } = address;
+
+        public static GitHubStandIn Start()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
+            string dll = Directory.GetFiles(Path.Combine(dir.FullName, "stubs", "GitHubStandIn", "bin"), "GitHubStandIn.dll", SearchOption.AllDirectories).First();
+            var process = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, "--port", port.ToString() }, RedirectStandardOutput = true })!;
+            string line = process.StandardOutput.ReadLine() ?? "";
+            return new GitHubStandIn(process, new Uri(line["LISTENING ".Length..]));
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+            process.Dispose();
+        }
+    }
+}
