@@ -17,7 +17,7 @@ public sealed record SyrinexGitHubRegistration(string ClientId)
 }
 
 /// <summary>Device-flow sign-in, repository listing and pull requests for the signed-in GitHub user.</summary>
-public sealed class SyrinexGitHubClient(HttpClient http, Func<string, string, CancellationToken, Task> storeSecret, Func<string, CancellationToken, Task<string>> readSecret)
+public sealed class SyrinexGitHubClient(HttpClient http, ConnectedProviderCredentialVault vault)
 {
     private const string DeviceGrant = "urn:ietf:params:oauth:grant-type:device_code";
 
@@ -52,14 +52,14 @@ public sealed class SyrinexGitHubClient(HttpClient http, Func<string, string, Ca
             var token = root.GetProperty("access_token").GetString() ?? throw new InvalidDataException("GITHUB_SIGN_IN_FAILED");
             DateTimeOffset? expires = root.TryGetProperty("expires_in", out var seconds) ? DateTimeOffset.UtcNow.AddSeconds(seconds.GetInt32()) : null;
             using var user = await SendAsync(registration, HttpMethod.Get, "user", null, token, ct);
-            await storeSecret(registration.TokenReference, token, ct);
+            await vault.StoreAsync(registration.TokenReference, token, ct);
             return new(user.RootElement.GetProperty("login").GetString()!, user.RootElement.GetProperty("id").GetInt64(), expires, registration.TokenReference);
         }
     }
 
     public async Task<IReadOnlyList<SyrinexGitHubRepository>> ListRepositoriesAsync(SyrinexGitHubRegistration registration, CancellationToken ct)
     {
-        using var json = await SendAsync(registration, HttpMethod.Get, "user/repos?per_page=100", null, await readSecret(registration.TokenReference, ct), ct);
+        using var json = await SendAsync(registration, HttpMethod.Get, "user/repos?per_page=100", null, await TokenAsync(registration, ct), ct);
         return json.RootElement.EnumerateArray().Select(x => new SyrinexGitHubRepository(x.GetProperty("id").GetInt64(), x.GetProperty("full_name").GetString()!,
             x.GetProperty("private").GetBoolean(), new Uri(x.GetProperty("html_url").GetString()!), x.GetProperty("default_branch").GetString()!)).ToArray();
     }
@@ -68,9 +68,12 @@ public sealed class SyrinexGitHubClient(HttpClient http, Func<string, string, Ca
     public async Task<Uri> CreatePullRequestAsync(SyrinexGitHubRegistration registration, string owner, string repository, string title, string head, string baseBranch, string body, CancellationToken ct)
     {
         var path = $"repos/{Uri.EscapeDataString(owner)}/{Uri.EscapeDataString(repository)}/pulls";
-        using var json = await SendAsync(registration, HttpMethod.Post, path, new { title, head, @base = baseBranch, body }, await readSecret(registration.TokenReference, ct), ct);
+        using var json = await SendAsync(registration, HttpMethod.Post, path, new { title, head, @base = baseBranch, body }, await TokenAsync(registration, ct), ct);
         return new Uri(json.RootElement.GetProperty("html_url").GetString()!);
     }
+
+    private async Task<string> TokenAsync(SyrinexGitHubRegistration registration, CancellationToken ct) =>
+        await vault.ReadAsync(registration.TokenReference, ct) ?? throw new UnauthorizedAccessException("GITHUB_SIGN_IN_REQUIRED");
 
     private async Task<JsonDocument> PostFormAsync(SyrinexGitHubRegistration registration, string path, Dictionary<string, string> form, CancellationToken ct)
     {

@@ -17,6 +17,29 @@ public sealed class ArtifactsGitTests : IDisposable
     public void Dispose() => Directory.Delete(_root, true);
 
     [Fact]
+    public async Task Artifacts_are_new_files_in_Outputs_and_need_configured_storage()
+    {
+        var storage = new SyrinexWorkspaceStorage(new StateStore(Path.Combine(_root, "state")));
+        var builder = new SyrinexArtifactBuilder(storage);
+        var document = new SyrinexArtifactRequest(SyrinexArtifactKind.Document, "Plan: v1", "The answer.", null, "Plan: v1");
+        Assert.Equal("ARTIFACT_STORAGE_NOT_CONFIGURED", (await Assert.ThrowsAsync<InvalidOperationException>(() => builder.BuildAsync(document, null))).Message);
+
+        var outputs = storage.Configure(Path.Combine(_root, "workspace")).Outputs;
+        var first = await builder.BuildAsync(document, null);
+        var second = await builder.BuildAsync(document with { Content = "Second answer." }, null);
+        Assert.Equal((SyrinexArtifactKind.Document, "Plan_ v1.md", Path.Combine(outputs, "Plan_ v1.md")), (first.Kind, first.FileName, first.FullPath));
+        Assert.Equal("Plan_ v1 (2).md", second.FileName);
+        Assert.Equal("# Plan: v1" + Environment.NewLine + Environment.NewLine + "The answer." + Environment.NewLine, File.ReadAllText(first.FullPath));
+
+        IReadOnlyList<IReadOnlyList<string>> rows = [["Title", "Content"], ["Plan", "The answer."]];
+        var sheet = await builder.BuildAsync(new SyrinexArtifactRequest(SyrinexArtifactKind.Spreadsheet, "Plan", "The answer.", rows, "Plan"), null);
+        using (var workbook = new ClosedXML.Excel.XLWorkbook(sheet.FullPath))
+            Assert.Equal("The answer.", workbook.Worksheet(1).Cell(2, 2).GetString());
+        Assert.Equal("ARTIFACT_IMAGE_PROVIDER_REQUIRED", (await Assert.ThrowsAsync<InvalidOperationException>(() => builder.BuildAsync(document with { Kind = SyrinexArtifactKind.GeneratedImage }, null))).Message);
+        Assert.Equal(3, Directory.GetFiles(outputs).Length);
+    }
+
+    [Fact]
     public async Task Git_commits_staged_changes_with_the_author_inspects_and_clones_into_Projects()
     {
         string repo = Path.Combine(_root, "repo");
@@ -90,9 +113,8 @@ public sealed class ArtifactsGitTests : IDisposable
     {
         using var standIn = GitHubStandIn.Start();
         var registration = new SyrinexGitHubRegistration("Iv1.test") { WebBaseUri = standIn.Base, ApiBaseUri = standIn.Base };
-        var vault = new Dictionary<string, string>();
-        var client = new SyrinexGitHubClient(Http, (reference, secret, _) => { vault[reference] = secret; return Task.CompletedTask; },
-            (reference, _) => Task.FromResult(vault.TryGetValue(reference, out var secret) ? secret : ""));
+        var vault = new ConnectedProviderCredentialVault(Path.Combine(_root, "vault"));
+        var client = new SyrinexGitHubClient(Http, vault);
         Assert.Equal("GITHUB_SIGN_IN_REQUIRED", (await Assert.ThrowsAsync<UnauthorizedAccessException>(() => client.ListRepositoriesAsync(registration, _ct))).Message);
 
         var code = await client.StartDeviceFlowAsync(registration, _ct);
@@ -104,7 +126,7 @@ public sealed class ArtifactsGitTests : IDisposable
         Assert.Equal(("octo", registration.TokenReference), (session.Login, session.TokenReference));
 
         using var create = new HttpRequestMessage(HttpMethod.Post, new Uri(standIn.Base, "user/repos")) { Content = JsonContent.Create(new { name = "app", @private = true }) };
-        create.Headers.Authorization = new AuthenticationHeaderValue("Bearer", vault[session.TokenReference]);
+        create.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await new WindowsConnectedSecretResolver(vault).ResolveAsync(session.TokenReference, _ct));
         (await Http.SendAsync(create)).EnsureSuccessStatusCode();
         var repository = Assert.Single(await client.ListRepositoriesAsync(registration, _ct));
         Assert.Equal(("octo/app", true), (repository.FullName, repository.Private));
