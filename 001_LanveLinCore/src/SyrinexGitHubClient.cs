@@ -64,6 +64,10 @@ public sealed class SyrinexGitHubClient(HttpClient http, ConnectedProviderCreden
             x.GetProperty("private").GetBoolean(), new Uri(x.GetProperty("html_url").GetString()!), x.GetProperty("default_branch").GetString()!)).ToArray();
     }
 
+    /// <summary>Clones a listed repository into a new folder of the storage's Projects folder, as the signed-in user.</summary>
+    public async Task<string> CloneAsync(SyrinexGitHubRegistration registration, SyrinexGitHubRepository repository, string projectsRoot, CancellationToken ct) =>
+        await SyrinexGitService.CloneAsync(repository.HtmlUrl.AbsoluteUri.TrimEnd('/') + ".git", projectsRoot, await TokenAsync(registration, ct), ct);
+
     /// <summary>Opens a pull request from head into base and returns its web address.</summary>
     public async Task<Uri> CreatePullRequestAsync(SyrinexGitHubRegistration registration, string owner, string repository, string title, string head, string baseBranch, string body, CancellationToken ct)
     {
