@@ -7,7 +7,6 @@ public enum GatewayRuntimeState { Unavailable, Starting, Loading, Ready, Streami
 public interface IRuntimeProviderGateway : IAsyncDisposable
 {
     string ProviderId { get; }
-    string ModelId { get; }
     string RuntimeIdentity { get; }
     GatewayRuntimeState State { get; }
 

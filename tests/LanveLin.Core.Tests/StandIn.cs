@@ -1,0 +1,36 @@
+using System.Net;
+using System.Net.Sockets;
+
+namespace LanveLin.Core.Tests;
+
+/// <summary>Where the built llama-server stand-in is, and free loopback ports and temp folders for it.</summary>
+internal static class StandIn
+{
+    public static string Executable { get; } = Path.Combine(
+        AppContext.BaseDirectory.Replace(Path.Combine("tests", "LanveLin.Core.Tests"), Path.Combine("stubs", "LlamaServerStandIn")),
+        OperatingSystem.IsWindows() ? "LlamaServerStandIn.exe" : "LlamaServerStandIn");
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public static string TempFolder()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "syrinex-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    /// <summary>A small file standing in for a GGUF model.</summary>
+    public static string ModelFile(string folder)
+    {
+        string path = Path.Combine(folder, "model.gguf");
+        File.WriteAllText(path, "GGUF stand-in model");
+        return path;
+    }
+}
