@@ -1,8 +1,6 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using LanveLin.Core;
 using Xunit;
 
@@ -37,6 +35,34 @@ public sealed class ArtifactsGitTests : IDisposable
             Assert.Equal("The answer.", workbook.Worksheet(1).Cell(2, 2).GetString());
         Assert.Equal("ARTIFACT_IMAGE_PROVIDER_REQUIRED", (await Assert.ThrowsAsync<InvalidOperationException>(() => builder.BuildAsync(document with { Kind = SyrinexArtifactKind.GeneratedImage }, null))).Message);
         Assert.Equal(3, Directory.GetFiles(outputs).Length);
+    }
+
+    [Fact]
+    public async Task GeneratedImage_is_made_through_the_qualified_image_route_with_the_vault_key()
+    {
+        int port = StandIn.FreePort();
+        using var server = new Server("LlamaServerStandIn", "-m", StandIn.ModelFile(_root), "--host", "127.0.0.1", "--port", port.ToString(), "--api-key", "sk-image");
+        var vault = new ConnectedProviderCredentialVault(Path.Combine(_root, "vault"));
+        await vault.StoreAsync("images-key", "sk-image", _ct);
+        var provider = new ConnectedProviderConfiguration("provider.images", "Images", ConnectedProviderKind.OpenAiCompatible, new Uri($"http://127.0.0.1:{port}/v1"),
+            "chat-model", "images-key", ConnectedProviderLifecycleState.Enabled, 30, "test route", true);
+        var routes = new SyrinexImageRouteRegistry(new StateStore(Path.Combine(_root, "state")));
+        routes.Save(new SyrinexImageRouteQualification(provider.Id, "image-model", "qualified in test", DateTimeOffset.UtcNow));
+        var route = routes.Load()!;
+        Assert.True(routes.IsValidFor(route, provider));
+        var storage = new SyrinexWorkspaceStorage(new StateStore(Path.Combine(_root, "state")));
+        var outputs = storage.Configure(Path.Combine(_root, "workspace")).Outputs;
+        var request = new SyrinexArtifactRequest(SyrinexArtifactKind.GeneratedImage, "Sketch", "A red square.", null, "Sketch");
+        var resolver = new WindowsConnectedSecretResolver(vault);
+
+        var receipt = await new SyrinexArtifactBuilder(storage).BuildAsync(request, new OpenAiImageArtifactProvider(provider, route.ImageModelId, resolver, Http, true));
+        Assert.Equal(Path.Combine(outputs, "Sketch.png"), receipt.FullPath);
+        Assert.Equal(0x89, File.ReadAllBytes(receipt.FullPath)[0]);
+
+        Assert.Equal("IMAGE_GENERATION_NOT_APPROVED", (await Assert.ThrowsAsync<UnauthorizedAccessException>(() => new SyrinexArtifactBuilder(storage).BuildAsync(request, new OpenAiImageArtifactProvider(provider, route.ImageModelId, resolver, Http, false)))).Message);
+        await vault.StoreAsync("images-key", "sk-wrong", _ct);
+        Assert.Equal("IMAGE_PROVIDER_HTTP_401", (await Assert.ThrowsAsync<HttpRequestException>(() => new SyrinexArtifactBuilder(storage).BuildAsync(request, new OpenAiImageArtifactProvider(provider, route.ImageModelId, resolver, Http, true)))).Message);
+        Assert.Single(Directory.GetFiles(outputs));
     }
 
     [Fact]
@@ -111,8 +137,10 @@ public sealed class ArtifactsGitTests : IDisposable
     [Fact]
     public async Task GitHub_device_sign_in_lists_repositories_and_opens_a_pull_request()
     {
-        using var standIn = GitHubStandIn.Start();
-        var registration = new SyrinexGitHubRegistration("Iv1.test") { WebBaseUri = standIn.Base, ApiBaseUri = standIn.Base };
+        int port = StandIn.FreePort();
+        using var server = new Server("GitHubStandIn", "--port", port.ToString());
+        var address = new Uri($"http://127.0.0.1:{port}/");
+        var registration = new SyrinexGitHubRegistration("Iv1.test") { WebBaseUri = address, ApiBaseUri = address };
         var vault = new ConnectedProviderCredentialVault(Path.Combine(_root, "vault"));
         var client = new SyrinexGitHubClient(Http, vault);
         Assert.Equal("GITHUB_SIGN_IN_REQUIRED", (await Assert.ThrowsAsync<UnauthorizedAccessException>(() => client.ListRepositoriesAsync(registration, _ct))).Message);
@@ -125,14 +153,14 @@ public sealed class ArtifactsGitTests : IDisposable
         var session = await signIn;
         Assert.Equal(("octo", registration.TokenReference), (session.Login, session.TokenReference));
 
-        using var create = new HttpRequestMessage(HttpMethod.Post, new Uri(standIn.Base, "user/repos")) { Content = JsonContent.Create(new { name = "app", @private = true }) };
+        using var create = new HttpRequestMessage(HttpMethod.Post, new Uri(address, "user/repos")) { Content = JsonContent.Create(new { name = "app", @private = true }) };
         create.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await new WindowsConnectedSecretResolver(vault).ResolveAsync(session.TokenReference, _ct));
         (await Http.SendAsync(create)).EnsureSuccessStatusCode();
         var repository = Assert.Single(await client.ListRepositoriesAsync(registration, _ct));
         Assert.Equal(("octo/app", true), (repository.FullName, repository.Private));
 
         var url = await client.CreatePullRequestAsync(registration, "octo", "app", "Reviewed change", "feature", "main", "body", _ct);
-        Assert.Equal(new Uri(standIn.Base, "octo/app/pull/1"), url);
+        Assert.Equal(new Uri(address, "octo/app/pull/1"), url);
         Assert.Equal("GITHUB_REQUEST_FAILED_404", (await Assert.ThrowsAsync<HttpRequestException>(() => client.CreatePullRequestAsync(registration, "octo", "missing", "t", "feature", "main", "b", _ct))).Message);
     }
 
@@ -146,28 +174,24 @@ public sealed class ArtifactsGitTests : IDisposable
         return output;
     }
 
-    private sealed class GitHubStandIn(Process process, Uri address) : IDisposable
+    /// <summary>A stand-in from stubs/, built with the tests; each prints one line once it listens.</summary>
+    private sealed class Server : IDisposable
     {
-        public Uri Base { get; } = address;
+        private readonly Process _process;
 
-        public static GitHubStandIn Start()
+        public Server(string stub, params string[] args)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
-            string dll = Directory.GetFiles(Path.Combine(dir.FullName, "stubs", "GitHubStandIn", "bin"), "GitHubStandIn.dll", SearchOption.AllDirectories).First();
-            var process = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, "--port", port.ToString() }, RedirectStandardOutput = true })!;
-            string line = process.StandardOutput.ReadLine() ?? "";
-            return new GitHubStandIn(process, new Uri(line["LISTENING ".Length..]));
+            string folder = AppContext.BaseDirectory.Replace(Path.Combine("tests", "LanveLin.Core.Tests"), Path.Combine("stubs", stub));
+            var psi = new ProcessStartInfo(Path.Combine(folder, OperatingSystem.IsWindows() ? stub + ".exe" : stub)) { RedirectStandardOutput = true };
+            foreach (string arg in args) psi.ArgumentList.Add(arg);
+            _process = Process.Start(psi)!;
+            _process.StandardOutput.ReadLine();
         }
 
         public void Dispose()
         {
-            process.Kill();
-            process.Dispose();
+            _process.Kill();
+            _process.Dispose();
         }
     }
 }
