@@ -110,4 +110,20 @@ public sealed class ProductTruthTests
         Assert.Equal("ERROR", AigExperienceContract.Project(AppearanceState.Default, 1400, false, true, new AigVisualFacts(false, false, true, true)).StateRing);
         Assert.Equal("APPEARANCE_STATE_INVALID", StateValidators.Appearance(AppearanceState.Default with { Theme = "Neon" }));
     }
+    [Fact]
+    public void Class_one_health_is_healthy_when_local_ai_is_set_up_and_degrades_to_the_worst_component()
+    {
+        var healthy = new ClassOneHealthInput(true, true, GatewayRuntimeState.Ready, true, true, true, KnowledgeIndexStatus.Ready, 3, true, true, 1, 1,
+            Path.GetTempPath(), true, false, ["LOCAL_PROFILE_STATE_LOADED"], new DetectedHardwareFacts("X64", 8, 16L << 30, ["cpu"]));
+        var snapshot = ClassOneHealthEvaluator.Evaluate(healthy);
+        Assert.Equal(ClassOneHealthLevel.Healthy, snapshot.Overall);
+        Assert.All(snapshot.Components, x => Assert.Null(x.RecoveryAction));
+
+        var degraded = ClassOneHealthEvaluator.Evaluate(healthy with { ModelReady = false, SemanticStatus = KnowledgeIndexStatus.Stale, RecoveryCodes = ["KNOWLEDGE_RESTORE_REFUSED"] });
+        Assert.Equal(ClassOneHealthLevel.Degraded, degraded.Overall);
+        Assert.Equal(["CHAT_MODEL_SETUP_REQUIRED", "KNOWLEDGE_SEMANTIC_STALE", "STATE_RECOVERY_REQUIRED"],
+            degraded.Components.Where(x => x.Level == ClassOneHealthLevel.Degraded).Select(x => x.Code));
+        var failed = ClassOneHealthEvaluator.Evaluate(healthy with { RuntimeClosureValid = false, StateRootReparsePoint = true });
+        Assert.Equal((ClassOneHealthLevel.Failed, 2), (failed.Overall, failed.Components.Count(x => x.Level == ClassOneHealthLevel.Failed)));
+    }
 }
