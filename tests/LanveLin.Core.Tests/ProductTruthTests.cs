@@ -110,6 +110,7 @@ public sealed class ProductTruthTests
         Assert.Equal("ERROR", AigExperienceContract.Project(AppearanceState.Default, 1400, false, true, new AigVisualFacts(false, false, true, true)).StateRing);
         Assert.Equal("APPEARANCE_STATE_INVALID", StateValidators.Appearance(AppearanceState.Default with { Theme = "Neon" }));
     }
+
     [Fact]
     public void Class_one_health_is_healthy_when_local_ai_is_set_up_and_degrades_to_the_worst_component()
     {
