@@ -15,7 +15,7 @@ public sealed record ClassOneHealthInput(bool ClassOneMode, bool ModelReady, Gat
 
 public static class ClassOneHealthEvaluator
 {
-    public const long MinimumRamBytes = 8L * 1024 * 1024 * 1024;
+    private const long MinimumRamBytes = 8L * 1024 * 1024 * 1024;
     private static readonly string[] ProblemMarks = ["REFUSED", "RECOVER", "QUARANT", "FAILED", "INVALID", "MISMATCH", "UNREADABLE"];
 
     /// <summary>Overall is the worst component. Details carry codes and counts only, never paths.</summary>

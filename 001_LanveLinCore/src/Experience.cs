@@ -25,7 +25,7 @@ public sealed record AigVisualProfile(AigExperienceMode Mode, double SurfaceOpac
 public static class AigExperienceContract
 {
     /// <summary>Below this width the immersive margins and shadows give way to the balanced mode.</summary>
-    public const double ImmersiveMinWidth = 1100;
+    private const double ImmersiveMinWidth = 1100;
 
     public static AigExperienceMode ResolveMode(AppearanceState appearance) =>
         Enum.IsDefined(appearance.EffectsMode) ? appearance.EffectsMode : AigExperienceMode.Balanced;

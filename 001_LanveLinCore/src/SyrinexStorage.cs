@@ -6,7 +6,7 @@ namespace LanveLin.Core;
 /// <summary>The folders of the user's workspace root. Protected app state and credentials stay under the state store, not here.</summary>
 public sealed record SyrinexStorageLayout(string WorkspaceRoot, string Projects, string Models, string Knowledge, string Outputs, string Evidence, string Sourcepoints, string Backups, string Logs);
 
-public sealed record SyrinexStorageState(string WorkspaceRoot);
+internal sealed record SyrinexStorageState(string WorkspaceRoot);
 
 public static class SyrinexStoragePolicy
 {
