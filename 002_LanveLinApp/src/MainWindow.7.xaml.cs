@@ -17,14 +17,6 @@ namespace LanveLin.App;
 
 public partial class MainWindow : Window
 {
-    private sealed record ProviderSetupPreset(
-        string Id,
-        string DisplayName,
-        ConnectedProviderKind Kind,
-        string Endpoint,
-        string CredentialReference,
-        bool EndpointEditable);
-
     private sealed record UiPreferences(bool SidebarCollapsed, bool ContextOpen);
 
     private sealed class ImageRouteProviderMatch

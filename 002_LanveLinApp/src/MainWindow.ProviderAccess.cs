@@ -10,7 +10,7 @@ namespace LanveLin.App;
 
 public partial class MainWindow
 {
-    private sealed partial class ProviderDialogContext
+    private sealed partial class ProviderSetupDialogState
     {
         private async void ForgetProvider(object sender,RoutedEventArgs args)
         {
