@@ -20,6 +20,66 @@ public sealed class ModelAdmissionTests : IDisposable
         return (path, new FrozenProfile(name, Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant(), bytes));
     }
 
+    private static DetectedHardwareFacts Hardware(long ram = 32L << 30) => new HardwareProfiler().Capture() with { TotalRamBytes = ram };
+
+    [Fact]
+    public async Task AdmitChatModel_MatchingFileIsAdmittedImportedAndReverified()
+    {
+        var (source, profile) = Model(FrozenProfile.Chat.Name);
+        var admission = new ModelAdmissionService(new ModelRegistryV2(), new ProviderRegistry(), profile);
+        var receipt = await admission.AdmitAsync("model.chat.qwen3-8b", source, Hardware(), CancellationToken.None);
+        Assert.Equal((ModelAdmissionOutcome.Admitted, "MODEL_ADMITTED"), (receipt.Outcome, receipt.ReasonCode));
+        var imported = await new ModelImportTransaction().ImportVerifiedAsync(source, Store, profile, CancellationToken.None);
+        Assert.Equal((Path.Combine(Store, FrozenProfile.Chat.Name), profile.Bytes), imported);
+        Assert.Single(Directory.EnumerateFileSystemEntries(Store));
+        Assert.True(await new ModelVerifier().VerifyAsync(imported.FinalPath, profile, CancellationToken.None));
+        var (wrong, _) = Model();
+        var refused = await admission.AdmitAsync("model.chat.qwen3-8b", wrong, Hardware(), CancellationToken.None);
+        Assert.Equal((ModelAdmissionOutcome.Refused, "MODEL_IDENTITY_MISMATCH"), (refused.Outcome, refused.ReasonCode));
+    }
+
+    [Fact]
+    public async Task StoredRegistration_IsReverifiedOnStart_PresentMissingAltered()
+    {
+        var state = new StateStore(Path.Combine(_dir, "state"));
+        var pinned = FrozenProfile.Chat;
+        state.Save("model-v2.json", "model", new ModelRegistrationV2("model.chat.qwen3-8b", pinned.Name, pinned.Sha256, pinned.Bytes, DateTimeOffset.UtcNow), StateValidators.Model);
+        var loaded = state.Load("model-v2.json", "model", StateValidators.Model);
+        Assert.Equal(StateLoadStatus.Loaded, loaded.Status);
+        var (source, profile) = Model(pinned.Name);
+        var stored = await new ModelImportTransaction().ImportVerifiedAsync(source, Store, profile, CancellationToken.None);
+        Assert.Equal(stored.FinalPath, Path.Combine(Store, loaded.Value!.FileName));
+        var admission = new ModelAdmissionService(new ModelRegistryV2(), new ProviderRegistry(), profile);
+        async Task<string> Readmit() => (await admission.AdmitAsync("model.chat.qwen3-8b", stored.FinalPath, Hardware(), CancellationToken.None)).ReasonCode;
+        Assert.Equal("MODEL_ADMITTED", await Readmit());
+        File.AppendAllText(stored.FinalPath, "x");
+        Assert.Equal("MODEL_IDENTITY_MISMATCH", await Readmit());
+        File.Delete(stored.FinalPath);
+        Assert.Equal("MODEL_ARTIFACT_MISSING", await Readmit());
+        // A registration that names anything but the pinned identity is held, not loaded.
+        state.Save("model-v2.json", "model", loaded.Value with { Sha256 = profile.Sha256 }, _ => null);
+        Assert.Equal((StateLoadStatus.Held, "MODEL_REGISTRATION_INVALID"), (state.Load("model-v2.json", "model", StateValidators.Model) is var held ? (held.Status, held.DiagnosticCode) : default));
+        Assert.NotNull(ProductStateValidators.EmbeddingModel(loaded.Value));
+    }
+
+    [Fact]
+    public async Task Admission_IsHeldWhenHardwareOrPinnedProviderCannotRunIt()
+    {
+        var (source, profile) = Model();
+        var models = new ModelRegistryV2();
+        var providers = new ProviderRegistry();
+        var admission = new ModelAdmissionService(models, providers, profile);
+        async Task<ModelAdmissionReceipt> Admit(string id, long ram = 32L << 30) => await admission.AdmitAsync(id, source, Hardware(ram), CancellationToken.None);
+        var low = await Admit("model.embedding.qwen3-0.6b", 1L << 30);
+        Assert.Equal((ModelAdmissionOutcome.UserApprovalRequired, "HARDWARE_RAM_INSUFFICIENT"), (low.Outcome, low.ReasonCode));
+        Assert.Equal("HARDWARE_RAM_INSUFFICIENT", (await Admit("model.chat.qwen3-8b", 0)).ReasonCode);
+        models.Register(models.Get("model.chat.qwen3-8b")! with { Id = "model.other", ProviderId = "provider.unpinned" });
+        Assert.Equal((ModelAdmissionOutcome.Held, "PROVIDER_NOT_PINNED"), (await Admit("model.other")) is var r ? (r.Outcome, r.ReasonCode) : default);
+        models.Register(models.Get("model.chat.qwen3-8b")! with { Id = "model.gpu", Hardware = new(0, 0, ["cuda"]) });
+        Assert.Equal("HARDWARE_BACKEND_UNSUPPORTED", (await Admit("model.gpu")).ReasonCode);
+        Assert.Equal(ModelAdmissionOutcome.Block, (await Admit("model.unknown")).Outcome);
+    }
+
     [Fact]
     public async Task Import_WrongFile_IsRefusedAndNothingIsPublished()
     {
