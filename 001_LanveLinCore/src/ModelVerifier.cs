@@ -28,7 +28,7 @@ public sealed class ModelVerifier
         return string.Equals(await HashAsync(file.FullName, ct), profile.Sha256, StringComparison.OrdinalIgnoreCase);
     }
 
-    public static async Task<string> HashAsync(string path, CancellationToken ct)
+    internal static async Task<string> HashAsync(string path, CancellationToken ct)
     {
         await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, FileOptions.Asynchronous | FileOptions.SequentialScan);
         return Convert.ToHexString(await SHA256.HashDataAsync(stream, ct)).ToLowerInvariant();
