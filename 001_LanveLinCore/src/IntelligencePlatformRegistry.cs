@@ -2,7 +2,7 @@ namespace LanveLin.Core;
 
 public enum ProviderConfigurationState { Unconfigured, Configured, Active }
 
-public sealed record IntelligenceProviderRecord(string Id, string DisplayName, ProviderConfigurationState State);
+public sealed record IntelligenceProviderRecord(string Id, ProviderConfigurationState State);
 
 public sealed record IntelligencePlatformState(IReadOnlyList<ModelDescriptorV2> Models, IReadOnlyList<IntelligenceProviderRecord> Providers, string? PreferredChatModelId, string? PreferredProviderId);
 
@@ -27,7 +27,7 @@ public sealed class IntelligencePlatformRegistry
         _store = store;
         var loaded = store.Load(File, Kind, Validator).Value;
         _models = [.. loaded?.Models ?? new ModelRegistryV2().Models];
-        _providers = [.. loaded?.Providers ?? [new(ProviderRegistry.LlamaCppProviderId, "llama.cpp (pinned runtime)", ProviderConfigurationState.Configured)]];
+        _providers = [.. loaded?.Providers ?? [new(ProviderRegistry.LlamaCppProviderId, ProviderConfigurationState.Configured)]];
         PreferredChatModelId = loaded is null ? ModelRegistryV2.ChatModelId : loaded.PreferredChatModelId;
         PreferredProviderId = loaded is null ? ProviderRegistry.LlamaCppProviderId : loaded.PreferredProviderId;
     }

@@ -2,15 +2,15 @@ namespace LanveLin.Core;
 
 public enum ComponentState { Ready, Missing, NeedsAttention }
 
-public sealed record ComponentRecord(string Id, string DisplayName, ComponentState State, string Detail);
+public sealed record ComponentRecord(string Id, ComponentState State, string Detail);
 
 /// <summary>In-memory state of the local model components, seeded as missing until admission or restore sets them.</summary>
 public sealed class ComponentRegistry
 {
     private readonly Dictionary<string, ComponentRecord> _items = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["model.chat.qwen3-8b"] = new("model.chat.qwen3-8b", "Qwen3-8B chat model", ComponentState.Missing, "A verified chat model has not been admitted."),
-        ["model.embedding.qwen3-0.6b"] = new("model.embedding.qwen3-0.6b", "Qwen3 embedding model", ComponentState.Missing, "A verified embedding model has not been admitted.")
+        ["model.chat.qwen3-8b"] = new("model.chat.qwen3-8b", ComponentState.Missing, "A verified chat model has not been admitted."),
+        ["model.embedding.qwen3-0.6b"] = new("model.embedding.qwen3-0.6b", ComponentState.Missing, "A verified embedding model has not been admitted.")
     };
 
     public ComponentRecord Get(string id) => _items.TryGetValue(id, out var item) ? item : throw new KeyNotFoundException("COMPONENT_UNKNOWN");
@@ -24,7 +24,7 @@ public sealed class ComponentRegistry
 
 public enum LocalAiRecoveryAction { None, InstallVerifiedModel, ConfigureChatModel, ConfigureEmbeddingModel, RebuildKnowledge, RepairRuntime }
 
-public sealed record LocalAiComponentHealth(string Id, string DisplayName, ComponentState State, string Detail, LocalAiRecoveryAction Action);
+public sealed record LocalAiComponentHealth(string DisplayName, ComponentState State, string Detail, LocalAiRecoveryAction Action);
 
 public sealed record LocalAiHealthSnapshot(ComponentState Overall, bool LocalChatUsable, IReadOnlyList<LocalAiComponentHealth> Components);
 
@@ -51,18 +51,18 @@ public static class LocalAiReadinessContract
         var usable = modelReady && runtimeReady;
         LocalAiComponentHealth[] components =
         [
-            modelReady ? new("model.chat.qwen3-8b", "Chat model", ComponentState.Ready, "Verified chat model admitted for this hardware.", LocalAiRecoveryAction.None)
-                : !input.ModelRegistered || !input.ModelResolved ? new("model.chat.qwen3-8b", "Chat model", ComponentState.Missing, "No verified chat model is installed.", LocalAiRecoveryAction.ConfigureChatModel)
-                : new("model.chat.qwen3-8b", "Chat model", ComponentState.NeedsAttention, "The stored chat model has not been re-admitted in this session.", LocalAiRecoveryAction.ConfigureChatModel),
-            !input.RuntimePackagePresent ? new("runtime.llamacpp", "Local runtime", ComponentState.Missing, "The packaged runtime is missing; repair or reinstall the application.", LocalAiRecoveryAction.RepairRuntime)
-                : !input.RuntimeClosureValid ? new("runtime.llamacpp", "Local runtime", ComponentState.NeedsAttention, "The packaged runtime failed closure verification.", LocalAiRecoveryAction.RepairRuntime)
-                : !runtimeReady ? new("runtime.llamacpp", "Local runtime", ComponentState.NeedsAttention, "The local runtime stopped with a fault.", LocalAiRecoveryAction.RepairRuntime)
-                : new("runtime.llamacpp", "Local runtime", ComponentState.Ready, "Pinned runtime verified; state " + input.RuntimeState.ToString().ToLowerInvariant() + ".", LocalAiRecoveryAction.None),
-            embeddingReady ? new("model.embedding.qwen3-0.6b", "Embedding model", ComponentState.Ready, "Verified embedding model admitted.", LocalAiRecoveryAction.None)
-                : new("model.embedding.qwen3-0.6b", "Embedding model", input.EmbeddingRegistered ? ComponentState.NeedsAttention : ComponentState.Missing, "Semantic Knowledge retrieval needs a verified embedding model.", LocalAiRecoveryAction.ConfigureEmbeddingModel),
+            modelReady ? new("Chat model", ComponentState.Ready, "Verified chat model admitted for this hardware.", LocalAiRecoveryAction.None)
+                : !input.ModelRegistered || !input.ModelResolved ? new("Chat model", ComponentState.Missing, "No verified chat model is installed.", LocalAiRecoveryAction.ConfigureChatModel)
+                : new("Chat model", ComponentState.NeedsAttention, "The stored chat model has not been re-admitted in this session.", LocalAiRecoveryAction.ConfigureChatModel),
+            !input.RuntimePackagePresent ? new("Local runtime", ComponentState.Missing, "The packaged runtime is missing; repair or reinstall the application.", LocalAiRecoveryAction.RepairRuntime)
+                : !input.RuntimeClosureValid ? new("Local runtime", ComponentState.NeedsAttention, "The packaged runtime failed closure verification.", LocalAiRecoveryAction.RepairRuntime)
+                : !runtimeReady ? new("Local runtime", ComponentState.NeedsAttention, "The local runtime stopped with a fault.", LocalAiRecoveryAction.RepairRuntime)
+                : new("Local runtime", ComponentState.Ready, "Pinned runtime verified; state " + input.RuntimeState.ToString().ToLowerInvariant() + ".", LocalAiRecoveryAction.None),
+            embeddingReady ? new("Embedding model", ComponentState.Ready, "Verified embedding model admitted.", LocalAiRecoveryAction.None)
+                : new("Embedding model", input.EmbeddingRegistered ? ComponentState.NeedsAttention : ComponentState.Missing, "Semantic Knowledge retrieval needs a verified embedding model.", LocalAiRecoveryAction.ConfigureEmbeddingModel),
             input.KnowledgeDocuments == 0 || !embeddingReady || input.SemanticStatus == KnowledgeIndexStatus.Ready
-                ? new("knowledge.semantic", "Knowledge index", ComponentState.Ready, input.KnowledgeDocuments == 0 ? "No Knowledge sources yet." : embeddingReady ? "Semantic index matches current Knowledge." : "Lexical retrieval over current Knowledge.", LocalAiRecoveryAction.None)
-                : new("knowledge.semantic", "Knowledge index", ComponentState.NeedsAttention, input.SemanticStatus == KnowledgeIndexStatus.Indexing ? "The semantic index is being built." : "The semantic index does not match current Knowledge.",
+                ? new("Knowledge index", ComponentState.Ready, input.KnowledgeDocuments == 0 ? "No Knowledge sources yet." : embeddingReady ? "Semantic index matches current Knowledge." : "Lexical retrieval over current Knowledge.", LocalAiRecoveryAction.None)
+                : new("Knowledge index", ComponentState.NeedsAttention, input.SemanticStatus == KnowledgeIndexStatus.Indexing ? "The semantic index is being built." : "The semantic index does not match current Knowledge.",
                     input.SemanticStatus == KnowledgeIndexStatus.Indexing ? LocalAiRecoveryAction.None : LocalAiRecoveryAction.RebuildKnowledge)
         ];
         var overall = usable && components.All(x => x.State != ComponentState.NeedsAttention) ? ComponentState.Ready : ComponentState.NeedsAttention;

@@ -100,4 +100,4 @@ public static class ProductStateValidators
 /// <summary>Block and UserApprovalRequired are the embedding path's names for Refused and Held.</summary>
 public enum ModelAdmissionOutcome { Admitted, Held, Refused, Block = Refused, UserApprovalRequired = Held }
 
-public sealed record ModelAdmissionReceipt(string ModelId, ModelAdmissionOutcome Outcome, string ReasonCode);
+public sealed record ModelAdmissionReceipt(ModelAdmissionOutcome Outcome, string ReasonCode);

@@ -56,10 +56,10 @@ public sealed class LocalAiTests : IDisposable
     {
         var noModel = Readiness(model: false);
         Assert.Equal((false, false, true, LocalAiRecoveryAction.InstallVerifiedModel), (noModel.LocalChatUsable, noModel.ModelReady, noModel.RuntimeReady, noModel.BlockingAction));
-        Assert.Equal((ComponentState.Missing, LocalAiRecoveryAction.ConfigureChatModel), Component(noModel, "model.chat.qwen3-8b"));
+        Assert.Equal((ComponentState.Missing, LocalAiRecoveryAction.ConfigureChatModel), Component(noModel, "Chat model"));
         var noPackage = Readiness(package: false, closure: false);
         Assert.Equal((false, true, false, LocalAiRecoveryAction.RepairRuntime), (noPackage.LocalChatUsable, noPackage.ModelReady, noPackage.RuntimeReady, noPackage.BlockingAction));
-        Assert.Equal((ComponentState.Missing, LocalAiRecoveryAction.RepairRuntime), Component(noPackage, "runtime.llamacpp"));
+        Assert.Equal((ComponentState.Missing, LocalAiRecoveryAction.RepairRuntime), Component(noPackage, "Local runtime"));
         var badClosure = Readiness(closure: false);
         Assert.Equal((false, true, false, LocalAiRecoveryAction.RepairRuntime), (badClosure.LocalChatUsable, badClosure.RuntimePackagePresent, badClosure.RuntimeClosureValid, badClosure.BlockingAction));
         Assert.Equal(ComponentState.NeedsAttention, badClosure.Health.Overall);
@@ -75,18 +75,18 @@ public sealed class LocalAiTests : IDisposable
         // A stored model that has not yet been re-admitted this session cannot chat.
         var pending = Readiness(admitted: false);
         Assert.False(pending.LocalChatUsable);
-        Assert.Equal((ComponentState.NeedsAttention, LocalAiRecoveryAction.ConfigureChatModel), Component(pending, "model.chat.qwen3-8b"));
+        Assert.Equal((ComponentState.NeedsAttention, LocalAiRecoveryAction.ConfigureChatModel), Component(pending, "Chat model"));
         // Chat stays usable without semantic Knowledge, but a stale index asks for a rebuild.
         var stale = Readiness(semantic: KnowledgeIndexStatus.Stale);
         Assert.Equal((true, ComponentState.NeedsAttention), (stale.LocalChatUsable, stale.Health.Overall));
-        Assert.Equal((ComponentState.NeedsAttention, LocalAiRecoveryAction.RebuildKnowledge), Component(stale, "knowledge.semantic"));
+        Assert.Equal((ComponentState.NeedsAttention, LocalAiRecoveryAction.RebuildKnowledge), Component(stale, "Knowledge index"));
         var noEmbedding = Readiness(embedding: false, semantic: KnowledgeIndexStatus.Stale);
-        Assert.Equal((ComponentState.Missing, LocalAiRecoveryAction.ConfigureEmbeddingModel), Component(noEmbedding, "model.embedding.qwen3-0.6b"));
-        Assert.Equal((ComponentState.Ready, LocalAiRecoveryAction.None), Component(noEmbedding, "knowledge.semantic"));
+        Assert.Equal((ComponentState.Missing, LocalAiRecoveryAction.ConfigureEmbeddingModel), Component(noEmbedding, "Embedding model"));
+        Assert.Equal((ComponentState.Ready, LocalAiRecoveryAction.None), Component(noEmbedding, "Knowledge index"));
     }
 
-    private static (ComponentState, LocalAiRecoveryAction) Component(LocalAiReadinessSnapshot snapshot, string id) =>
-        snapshot.Health.Components.Single(x => x.Id == id) is var c ? (c.State, c.Action) : default;
+    private static (ComponentState, LocalAiRecoveryAction) Component(LocalAiReadinessSnapshot snapshot, string name) =>
+        snapshot.Health.Components.Single(x => x.DisplayName == name) is var c ? (c.State, c.Action) : default;
 
     private sealed class RuntimeProbe(bool inferred) : ISyrinexLocalModelProbe
     {
