@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace LanveLin.Core;
 
-public sealed record ConversationState(IReadOnlyList<ConversationRecord> Conversations, string? ActiveId);
+internal sealed record ConversationState(IReadOnlyList<ConversationRecord> Conversations, string? ActiveId);
 
 /// <summary>The local conversations, persisted through the state store in conversations-v2.json.</summary>
 public sealed class ConversationRepository
@@ -13,7 +13,7 @@ public sealed class ConversationRepository
     private readonly List<ConversationRecord> _items = [];
     private string? _activeId;
 
-    public static readonly Func<ConversationState, string?> Validator = value =>
+    private static readonly Func<ConversationState, string?> Validator = value =>
         value.Conversations is null
         || value.Conversations.Any(x => x is null || string.IsNullOrWhiteSpace(x.Id) || string.IsNullOrWhiteSpace(x.Title) || x.Entries is null || x.Entries.Any(e => e is null || string.IsNullOrWhiteSpace(e.Role) || e.Text is null))
         || value.Conversations.Select(x => x.Id).Distinct(StringComparer.Ordinal).Count() != value.Conversations.Count
@@ -87,7 +87,7 @@ public sealed class ConversationRepository
 /// <summary>Plans and records the turns of the active conversation.</summary>
 public sealed class ConversationEngine
 {
-    public const string SystemInstruction = "You are SYRINEX, a private local assistant. Answer from the evidence when it is given and cite it by its label, as [1]. Say so when the evidence does not answer the question.";
+    private const string SystemInstruction = "You are SYRINEX, a private local assistant. Answer from the evidence when it is given and cite it by its label, as [1]. Say so when the evidence does not answer the question.";
     private readonly ConversationRepository _repository;
     private readonly ContextEngine _context;
 
