@@ -26,7 +26,8 @@ public sealed class IntelligencePlatformRegistry
     {
         _store = store;
         var loaded = store.Load(File, Kind, Validator).Value;
-        _models = [.. loaded?.Models ?? new ModelRegistryV2().Models];
+        var pinned = new ModelRegistryV2();
+        _models = [.. loaded?.Models ?? [pinned.Get(ModelRegistryV2.ChatModelId)!, pinned.Get(ModelRegistryV2.EmbeddingModelId)!]];
         _providers = [.. loaded?.Providers ?? [new(ProviderRegistry.LlamaCppProviderId, ProviderConfigurationState.Configured)]];
         PreferredChatModelId = loaded is null ? ModelRegistryV2.ChatModelId : loaded.PreferredChatModelId;
         PreferredProviderId = loaded is null ? ProviderRegistry.LlamaCppProviderId : loaded.PreferredProviderId;

@@ -16,8 +16,7 @@ public sealed class ModelAdmissionService(ModelRegistryV2 models, ProviderRegist
         if (descriptor is null || identity is null) return new(ModelAdmissionOutcome.Refused, "MODEL_UNKNOWN");
         if (!File.Exists(path)) return new(ModelAdmissionOutcome.Refused, "MODEL_ARTIFACT_MISSING");
         if (!await new ModelVerifier().VerifyAsync(path, identity, ct)) return new(ModelAdmissionOutcome.Refused, "MODEL_IDENTITY_MISMATCH");
-        if (!providers.Contains(descriptor.ProviderId) || providers.RuntimePin(descriptor.ProviderId) is null)
-            return new(ModelAdmissionOutcome.Held, "PROVIDER_NOT_PINNED");
+        if (!providers.Contains(descriptor.ProviderId)) return new(ModelAdmissionOutcome.Held, "PROVIDER_NOT_PINNED");
         var need = descriptor.Hardware;
         // Zero RAM means the platform did not report it, which cannot prove the minimum.
         if (hardware.TotalRamBytes < need.MinimumRamBytes || hardware.TotalRamBytes <= 0) return new(ModelAdmissionOutcome.Held, "HARDWARE_RAM_INSUFFICIENT");
