@@ -387,9 +387,9 @@ public partial class MainWindow
         return border;
     }
 
-    private TextBlock Label(string value, double size, bool bold)
+    private TextBlock Label(string value, double size, bool heavy)
     {
-        var text = new TextBlock { Text = value, FontSize = size, FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal, TextWrapping = TextWrapping.Wrap };
+        var text = new TextBlock { Text = value, FontSize = size, FontWeight = heavy ? FontWeights.SemiBold : FontWeights.Normal, TextWrapping = TextWrapping.Wrap };
         text.SetResourceReference(TextBlock.ForegroundProperty, "Theme.TextPrimary");
         return text;
     }
