@@ -1,11 +1,9 @@
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 
 namespace LanveLin.Core;
 
 /// <summary>One piece of context that leaves the machine: where it came from and a hash of its exact text.</summary>
-public sealed record ExternalDataEgressItem(string Source, string Locator, int Characters, string Sha256);
+public sealed record ExternalDataEgressItem(string Source, string Locator, long Size, string Sha256);
 
 /// <summary>
 /// What one connected request sends: the request text and each context item, bound to the
@@ -14,8 +12,12 @@ public sealed record ExternalDataEgressItem(string Source, string Locator, int C
 /// </summary>
 public sealed record ExternalDataEgressManifest(string ProviderId, string ModelId, int RequestCharacters, IReadOnlyList<ExternalDataEgressItem> Items, string ManifestSha256)
 {
+    /// <summary>Attached context travels as the intake items' captured content, identified by its hash.</summary>
+    public static ExternalDataEgressManifest Create(string providerId, string modelId, string request, IReadOnlyList<ContextIntakeItem> items) =>
+        Build(providerId, modelId, request, items.Select(x => new ExternalDataEgressItem(x.DisplayName, x.Kind + ":" + x.Provenance, x.Bytes, x.ContentSha256 ?? throw new InvalidDataException("EGRESS_MANIFEST_ITEM_UNHASHED"))));
+
     public static ExternalDataEgressManifest CreateFromCitations(string providerId, string modelId, string prompt, IReadOnlyList<Citation> citations) =>
-        Build(providerId, modelId, prompt, citations.Select(x => (x.Document, "line " + x.Line.ToString(System.Globalization.CultureInfo.InvariantCulture), x.Snippet)));
+        Build(providerId, modelId, prompt, citations.Select(x => new ExternalDataEgressItem(x.Document, "line " + x.Line.ToString(System.Globalization.CultureInfo.InvariantCulture), x.Snippet.Length, ConnectedProviderGateway.Sha256(x.Snippet))));
 
     public string HumanSummary()
     {
@@ -25,13 +27,12 @@ public sealed record ExternalDataEgressManifest(string ProviderId, string ModelI
             + $". Manifest {ManifestSha256[..16]}.";
     }
 
-    private static ExternalDataEgressManifest Build(string providerId, string modelId, string request, IEnumerable<(string Source, string Locator, string Content)> items)
+    private static ExternalDataEgressManifest Build(string providerId, string modelId, string request, IEnumerable<ExternalDataEgressItem> items)
     {
         if (string.IsNullOrWhiteSpace(providerId) || string.IsNullOrWhiteSpace(modelId)) throw new InvalidDataException("EGRESS_MANIFEST_ROUTE_INVALID");
         if (string.IsNullOrWhiteSpace(request)) throw new InvalidDataException("EGRESS_MANIFEST_REQUEST_INVALID");
         var payload = items.ToArray();
-        var canonical = JsonSerializer.Serialize(new { providerId, modelId, request, items = payload.Select(x => new[] { x.Source, x.Locator, x.Content }) });
-        return new(providerId, modelId, request.Length, payload.Select(x => new ExternalDataEgressItem(x.Source, x.Locator, x.Content.Length, ConnectedProviderGateway.Sha256(x.Content))).ToArray(),
-            ConnectedProviderGateway.Sha256(canonical));
+        var canonical = JsonSerializer.Serialize(new { providerId, modelId, request, items = payload });
+        return new(providerId, modelId, request.Length, payload, ConnectedProviderGateway.Sha256(canonical));
     }
 }
