@@ -2,12 +2,12 @@
 // off Windows. Core compiles this file instead of the ProtectedData package only when it is built
 // on a non-Windows host. It offers just the calls the credential vault makes: real AES-GCM
 // encryption under a random 256-bit key kept in a per-user key file (mode 0600), with the
-// optional entropy bound in as associated data. It is not DPAPI and protects nothing on Windows.
+// optional entropy bound in as associated data. Its types are internal to Core. It is not DPAPI.
 namespace System.Security.Cryptography;
 
-public enum DataProtectionScope { CurrentUser, LocalMachine }
+internal enum DataProtectionScope { CurrentUser, LocalMachine }
 
-public static class ProtectedData
+internal static class ProtectedData
 {
     private const int NonceSize = 12, TagSize = 16;
 
