@@ -80,6 +80,24 @@ public class ConnectedRoutingPolicyTests
         Assert.Equal(ConnectedMode.LocalOnly, SyrinexProductPolicy.ToConnectedMode(SyrinexOperatingMode.Offline));
     }
 
+    [Fact]
+    public void IntelligenceProjection_BlocksAnEnabledProviderInLocalOnly_AndRoutesGeneralReasoningLocally()
+    {
+        var store = new StateStore(TempFolder());
+        var connected = new ConnectedProviderRegistry(store);
+        connected.Upsert(ConnectedProviderPresets.DeepSeek("SYRINEX_DEEPSEEK_API_KEY", "deepseek-flash") with { State = ConnectedProviderLifecycleState.Enabled, UserEnabled = true });
+        IntelligenceExperienceProjection Project(ConnectedMode mode, bool localUsable) => SyrinexIntelligenceExperience.Project(new IntelligencePlatformRegistry(store), connected,
+            new SyrinexModelCandidateCatalog(), new HardwareProfiler().Capture(), new SyrinexDeploymentPolicy(true), mode, localUsable, false, false);
+
+        var local = Project(ConnectedMode.LocalOnly, true);
+        Assert.Equal(CustomerConnectionState.Blocked, local.Connections.Single(x => x.Id == "provider.deepseek").State);
+        Assert.Equal(("READY", "HELD"), (local.LocalModels.Single(x => x.Id == ModelRegistryV2.ChatModelId).State, local.LocalModels.Single(x => x.Id == ModelRegistryV2.EmbeddingModelId).State));
+        Assert.Equal((true, ModelRegistryV2.ChatModelId), (local.DefaultGeneralRoute.Allowed, local.DefaultGeneralRoute.Candidate?.ModelId));
+        var cloud = Project(ConnectedMode.CloudBoost, false);
+        Assert.Equal(CustomerConnectionState.Ready, cloud.Connections.Single(x => x.Id == "provider.deepseek").State);
+        Assert.Equal("NO_QUALIFIED_ROUTE", cloud.DefaultGeneralRoute.Reason);
+    }
+
     internal static string TempFolder()
     {
         string path = Path.Combine(Path.GetTempPath(), "syrinex-connected-" + Guid.NewGuid().ToString("N"));
