@@ -25,7 +25,7 @@ public sealed class ConnectedProviderGateway(HttpClient http)
     {
         using var response = await SendAsync(provider, resolver, HttpMethod.Get, "models", null, false, ct);
         if (response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed or HttpStatusCode.NotImplemented) throw new NotSupportedException("CONNECTED_PROVIDER_MODEL_DISCOVERY_UNSUPPORTED");
-        await EnsureSuccessAsync(response);
+        EnsureSuccess(response);
         var root = JsonNode.Parse(await response.Content.ReadAsStringAsync(ct));
         return (root?["data"] as JsonArray ?? throw new InvalidDataException("CONNECTED_PROVIDER_MODELS_INVALID"))
             .Select(x => x?["id"]?.GetValue<string>()).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => new ConnectedProviderModel(x!)).ToArray();
@@ -48,7 +48,7 @@ public sealed class ConnectedProviderGateway(HttpClient http)
         try
         {
             using var response = await SendAsync(provider, resolver, HttpMethod.Post, "chat/completions", body, streaming, timeout.Token);
-            await EnsureSuccessAsync(response);
+            EnsureSuccess(response);
             var output = new StringBuilder();
             if (!streaming)
             {
@@ -93,14 +93,10 @@ public sealed class ConnectedProviderGateway(HttpClient http)
         return await http.SendAsync(request, streaming ? HttpCompletionOption.ResponseHeadersRead : HttpCompletionOption.ResponseContentRead, ct);
     }
 
-    private static async Task EnsureSuccessAsync(HttpResponseMessage response)
+    private static void EnsureSuccess(HttpResponseMessage response)
     {
         if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) throw new UnauthorizedAccessException("CONNECTED_PROVIDER_AUTHENTICATION_FAILED");
-        if (!response.IsSuccessStatusCode)
-        {
-            await response.Content.ReadAsStringAsync();
-            throw new HttpRequestException("CONNECTED_PROVIDER_HTTP_" + (int)response.StatusCode, null, response.StatusCode);
-        }
+        if (!response.IsSuccessStatusCode) throw new HttpRequestException("CONNECTED_PROVIDER_HTTP_" + (int)response.StatusCode, null, response.StatusCode);
     }
 }
 

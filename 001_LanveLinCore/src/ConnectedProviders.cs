@@ -88,7 +88,7 @@ public sealed class ConnectedProviderRegistry
         _items = loaded.Value?.ToList() ?? [];
     }
 
-    public StateLoadStatus LoadStatus { get; }
+    internal StateLoadStatus LoadStatus { get; }
     public IReadOnlyList<ConnectedProviderConfiguration> Items { get { lock (_gate) return _items.ToArray(); } }
 
     public ConnectedProviderConfiguration Get(string id) =>
