@@ -39,6 +39,8 @@ public sealed class ModelRegistryV2
         Register(new(EmbeddingModelId, "Qwen3-Embedding-0.6B", "Qwen", "GGUF", "pinned", "Qwen3-Embedding-0.6B-Q8_0.gguf", "06507c7b42688469c4e7298b0a1e16deff06caf291cf0a5b278c308249c3e439", "Apache-2.0", ModelCapability.None, 32768, ProviderRegistry.LlamaCppProviderId, new(2L << 30, 0, ["cpu"]), ModelAdmissionState.Execute, true, false, "Pinned local embedding model."));
     }
 
+    public IReadOnlyList<ModelDescriptorV2> Models => _models.Values.ToArray();
+
     /// <summary>Adds or replaces the descriptor with the same id.</summary>
     public void Register(ModelDescriptorV2 descriptor)
     {
@@ -55,7 +57,9 @@ public sealed class ProviderRegistry
 {
     public const string LlamaCppProviderId = "provider.llamacpp";
     public const string LlamaCppRuntimePin = "4f37f519722aa3242eecb7649466b4a4a2d6d6da";
-    private readonly HashSet<string> _providerIds = new(StringComparer.OrdinalIgnoreCase) { LlamaCppProviderId };
+    private readonly Dictionary<string, string> _runtimePins = new(StringComparer.OrdinalIgnoreCase) { [LlamaCppProviderId] = LlamaCppRuntimePin };
 
-    public bool Contains(string providerId) => _providerIds.Contains(providerId);
+    public bool Contains(string providerId) => _runtimePins.ContainsKey(providerId);
+
+    public string? RuntimePin(string providerId) => _runtimePins.GetValueOrDefault(providerId);
 }
