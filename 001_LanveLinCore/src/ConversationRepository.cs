@@ -7,7 +7,7 @@ internal sealed record ConversationState(IReadOnlyList<ConversationRecord> Conve
 /// <summary>The local conversations, persisted through the state store in conversations-v2.json.</summary>
 public sealed class ConversationRepository
 {
-    private const string File = "conversations-v2.json";
+    private const string StateFile = "conversations-v2.json";
     private const string Kind = "conversations";
     private readonly StateStore _store;
     private readonly List<ConversationRecord> _items = [];
@@ -24,7 +24,7 @@ public sealed class ConversationRepository
     {
         _store = store ?? throw new ArgumentNullException(nameof(store));
         // A missing or refused file starts an empty list; the refused file is kept until the next save.
-        if (_store.Load(File, Kind, Validator).Value is { } state)
+        if (_store.Load(StateFile, Kind, Validator).Value is { } state)
         {
             _items.AddRange(state.Conversations);
             _activeId = state.ActiveId;
@@ -81,7 +81,7 @@ public sealed class ConversationRepository
         Save();
     }
 
-    private void Save() => _store.Save(File, Kind, new ConversationState(_items.ToArray(), _activeId), Validator);
+    private void Save() => _store.Save(StateFile, Kind, new ConversationState(_items.ToArray(), _activeId), Validator);
 }
 
 /// <summary>Plans and records the turns of the active conversation.</summary>
