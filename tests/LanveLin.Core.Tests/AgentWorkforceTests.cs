@@ -60,6 +60,26 @@ public sealed class AgentWorkforceTests : IDisposable
     }
 
     [Fact]
+    public async Task Run_HandsOffThroughTwoAgentsOnTheLocalGatewayAndExportsTheTrace()
+    {
+        await using var gateway = new LlamaCppProviderGateway(ModelRegistryV2.ChatModelId, new ModelRegistryV2(), new ProviderRegistry()) { StartupTimeout = TimeSpan.FromSeconds(20) };
+        int port = StandIn.FreePort();
+        await gateway.EnsureReadyAsync(StandIn.Executable, StandIn.ModelFile(Directory.CreateDirectory(_root).FullName), port, default);
+        var workforce = Team(true, Agent("a") with { ModelId = gateway.ModelId, ProviderId = gateway.ProviderId }, Agent("b"));
+        var approvals = new List<string>();
+        var trace = await workforce.RunAsync("team", "Summarise the plan.", null, false,
+            async (context, ct) => new AgentExecutionResult(await gateway.GenerateAsync(port, new ContextEngine().Build(context.Agent.Instructions, context.Input, [], [], 16_000), [], null, ct), "local"),
+            (node, _) => { approvals.Add(node.Id); return Task.FromResult(true); }, default);
+
+        Assert.Equal((WorkflowRunState.Succeeded, "WORKFLOW_COMPLETED"), (trace.State, trace.Outcome));
+        Assert.Equal(["approval"], approvals);
+        Assert.Equal("You said: You said: Summarise the plan.", trace.Steps[^1].Output);
+        Assert.Contains("\"Succeeded\"", workforce.ExportTraceJson(trace));
+        Assert.Contains("You said: Summarise the plan.", workforce.ExportTraceJson(trace));
+        Assert.Equal(trace.RunId, Assert.Single(new AgentWorkforceCoordinator(Store).Runs).RunId);
+    }
+
+    [Fact]
     public async Task Run_RefusalsCancellationFailureAndBoundsEndTheRunAndAreRecorded()
     {
         var calls = 0;
