@@ -33,15 +33,14 @@ public sealed class ExtensionAndPresenceTests : IDisposable
     [Fact]
     public void WorkPresence_MarkerLeftByAnEndedProcessIsReconciledToInterruptedOnce()
     {
-        var presence = new AgentWorkPresenceStore(Store);
-        presence.Begin("Research assistant");
-        presence.End();
-        Assert.Null(new AgentWorkPresenceStore(Store).ReconcileStale());
+        AgentWorkPresence.Begin(Store, "Research assistant");
+        AgentWorkPresence.End(Store);
+        Assert.Null(AgentWorkPresence.ReconcileStale(Store));
 
-        presence.Set(presence.Begin("Build assistant") with { State = AgentWorkPresenceState.Background });
-        var stale = new AgentWorkPresenceStore(Store).ReconcileStale();
+        (AgentWorkPresence.Begin(Store, "Build assistant") with { State = AgentWorkPresenceState.Background }).Save(Store);
+        var stale = AgentWorkPresence.ReconcileStale(new StateStore(_root));
         Assert.Equal(("Build assistant", AgentWorkPresenceState.Interrupted), (stale!.DisplayName, stale.State));
-        Assert.Null(new AgentWorkPresenceStore(Store).ReconcileStale());
+        Assert.Null(AgentWorkPresence.ReconcileStale(Store));
     }
 
     [Fact]
