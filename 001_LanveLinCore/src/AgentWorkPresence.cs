@@ -8,7 +8,7 @@ public enum AgentWorkPresenceState { Active, Background, Interrupted }
 /// </summary>
 public sealed record AgentWorkPresence(string DisplayName, AgentWorkPresenceState State, DateTimeOffset StartedUtc)
 {
-    public const string FileName = "agent-work-presence.json";
+    private const string FileName = "agent-work-presence.json";
     private const string Kind = "agent-work-presence";
 
     public static AgentWorkPresence Begin(StateStore store, string displayName) => new AgentWorkPresence(displayName, AgentWorkPresenceState.Active, DateTimeOffset.UtcNow).Save(store);

@@ -48,8 +48,6 @@ public sealed record AgentWorkforceState(
 
 public static class AgentWorkflowBuilder
 {
-    public const string ApprovalNodeId = "approval";
-
     /// <summary>Approval first when asked, then the agents in the given order, each handing off to the next.</summary>
     public static AgentWorkflowDefinitionV2 BuildDeterministicHandoff(string id, IReadOnlyList<string> agentIds, bool requireApproval)
     {
@@ -57,7 +55,7 @@ public static class AgentWorkflowBuilder
         if (agentIds.Count == 0 || agentIds.Any(string.IsNullOrWhiteSpace)) throw new InvalidDataException("WORKFLOW_AGENTS_REQUIRED");
         if (agentIds.Distinct(StringComparer.OrdinalIgnoreCase).Count() != agentIds.Count) throw new InvalidDataException("WORKFLOW_AGENT_DUPLICATE");
         var nodes = new List<WorkflowNodeV2>();
-        if (requireApproval) nodes.Add(new(ApprovalNodeId, "Human approval before " + agentIds[0], null));
+        if (requireApproval) nodes.Add(new("approval", "Human approval before " + agentIds[0], null));
         nodes.AddRange(agentIds.Select(agentId => new WorkflowNodeV2("agent:" + agentId, agentId, agentId)));
         var edges = nodes.Zip(nodes.Skip(1), (from, to) => new WorkflowEdgeV2(from.Id, to.Id)).ToArray();
         return new(id.Trim(), nodes, edges, edges.Length);
@@ -88,7 +86,7 @@ public static class AgentWorkflowBuilder
 /// <summary>Persistent bounded agents, deterministic workflows and their run traces.</summary>
 public sealed class AgentWorkforceCoordinator
 {
-    public const string FileName = "agent-workforce.json";
+    private const string FileName = "agent-workforce.json";
     private const string Kind = "agent-workforce";
     private const int RunsKept = 100;
     private readonly StateStore _store;

@@ -20,7 +20,7 @@ public sealed record ExtensionConfiguration(
 /// <summary>The extension studio's governed MCP, Ollama and OpenAI-compatible endpoint configurations, persisted.</summary>
 public sealed class ExtensionLifecycleCoordinator
 {
-    public const string FileName = "extensions.json";
+    private const string FileName = "extensions.json";
     private const string Kind = "extension-lifecycle";
     private const string Unqualified = "Not configured; no endpoint is contacted, qualified or enabled.";
     private readonly StateStore _store;

@@ -77,9 +77,6 @@ public sealed record SyrinexAgentJourneyPlan(SyrinexRoutePlan Route, AgentJourne
 /// <summary>Plans a template run: its context and output, and the route the capability router admits for its role.</summary>
 public static class SyrinexAgentJourneyPlanner
 {
-    public const string LocalProviderId = "provider.llamacpp";
-    public const string LocalModelId = "model.chat.qwen3-8b";
-
     /// <summary>A null providerId lets the router choose; throws the router's reason when no route is admitted.</summary>
     public static SyrinexAgentJourneyPlan Plan(AgentProductTemplate template, SyrinexOperatingMode mode, string? providerId, bool localUsable,
         IEnumerable<ConnectedProviderConfiguration> providers, bool projectActive, bool knowledgeAvailable)
@@ -92,7 +89,7 @@ public static class SyrinexAgentJourneyPlanner
         var role = template.PreferredCapability;
         var candidates = providers.Where(x => x.State == ConnectedProviderLifecycleState.EnabledVerified)
             .Select(x => new SyrinexRouteCandidate($"connected:{x.Id}:{x.ModelId}".ToLowerInvariant(), role, x.Id, x.ModelId, "connected.openai-compatible", true)).ToList();
-        if (localUsable) candidates.Add(new($"local:{LocalProviderId}:{LocalModelId}", role, LocalProviderId, LocalModelId, "runtime.llamacpp", false));
+        if (localUsable) candidates.Add(new($"local:{ProviderRegistry.LlamaCppProviderId}:{ModelRegistryV2.ChatModelId}", role, ProviderRegistry.LlamaCppProviderId, ModelRegistryV2.ChatModelId, ProviderRegistry.LlamaCppRuntimePin, false));
         var preferred = providerId is null ? null : candidates.FirstOrDefault(x => x.ProviderId.Equals(providerId, StringComparison.OrdinalIgnoreCase))?.Id ?? providerId;
         var decision = SyrinexCapabilityRouter.Select(new SyrinexCapabilityRouteRequest("agent-journey:" + template.Id, role, mode, preferred, providerId is null, false,
             mode != SyrinexOperatingMode.Private, context != AgentJourneyContextKind.NoWorkspaceEvidence), candidates);

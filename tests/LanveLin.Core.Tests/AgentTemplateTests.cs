@@ -34,7 +34,7 @@ public sealed class AgentTemplateTests
     public void Plan_RoutesLocallyOrToAnEnabledProviderAndRefusesWithACode()
     {
         var local = Plan("template.ask", SyrinexOperatingMode.Private, null, true);
-        Assert.Equal((false, SyrinexAgentJourneyPlanner.LocalProviderId, AgentJourneyContextKind.NoWorkspaceEvidence, AgentJourneyOutputKind.Answer),
+        Assert.Equal((false, ProviderRegistry.LlamaCppProviderId, AgentJourneyContextKind.NoWorkspaceEvidence, AgentJourneyOutputKind.Answer),
             (local.Route.External, local.Route.ProviderId, local.ContextKind, local.OutputKind));
 
         var external = Plan("template.build", SyrinexOperatingMode.CloudAssist, "provider.cloud", true);
