@@ -2,27 +2,27 @@ namespace LanveLin.Core;
 
 public enum AgentWorkPresenceState { Active, Background, Interrupted }
 
-/// <summary>
-/// Work running in this process, with its persisted marker: written while the work runs, removed
-/// when it ends, and reconciled to interrupted by the next start if the process ended first.
-/// </summary>
-public sealed record AgentWorkPresence(string DisplayName, AgentWorkPresenceState State, DateTimeOffset StartedUtc)
+/// <summary>Work that is running in this process; its persisted marker outlives the process only if it ends unexpectedly.</summary>
+public sealed record AgentWorkPresence(string DisplayName, AgentWorkPresenceState State, DateTimeOffset StartedUtc);
+
+/// <summary>The persisted presence marker: written while work runs, removed when it ends, reconciled to interrupted on restart.</summary>
+public sealed class AgentWorkPresenceStore(StateStore store)
 {
     private const string FileName = "agent-work-presence.json";
     private const string Kind = "agent-work-presence";
 
-    public static AgentWorkPresence Begin(StateStore store, string displayName) => new AgentWorkPresence(displayName, AgentWorkPresenceState.Active, DateTimeOffset.UtcNow).Save(store);
+    public AgentWorkPresence Begin(string displayName) => Set(new(displayName, AgentWorkPresenceState.Active, DateTimeOffset.UtcNow));
 
-    public AgentWorkPresence Save(StateStore store)
+    public AgentWorkPresence Set(AgentWorkPresence presence)
     {
-        store.Save(FileName, Kind, this, Validate);
-        return this;
+        store.Save(FileName, Kind, presence, Validate);
+        return presence;
     }
 
-    public static void End(StateStore store) => store.Delete(FileName);
+    public void End() => store.Delete(FileName);
 
     /// <summary>At start no work of this process can be running, so a marker left behind is stale: it is returned as interrupted, once.</summary>
-    public static AgentWorkPresence? ReconcileStale(StateStore store)
+    public AgentWorkPresence? ReconcileStale()
     {
         var loaded = store.Load<AgentWorkPresence>(FileName, Kind, Validate);
         if (loaded.Status == StateLoadStatus.Missing) return null;

@@ -33,14 +33,15 @@ public sealed class ExtensionAndPresenceTests : IDisposable
     [Fact]
     public void WorkPresence_MarkerLeftByAnEndedProcessIsReconciledToInterruptedOnce()
     {
-        AgentWorkPresence.Begin(Store, "Research assistant");
-        AgentWorkPresence.End(Store);
-        Assert.Null(AgentWorkPresence.ReconcileStale(Store));
+        var presence = new AgentWorkPresenceStore(Store);
+        presence.Begin("Research assistant");
+        presence.End();
+        Assert.Null(new AgentWorkPresenceStore(Store).ReconcileStale());
 
-        (AgentWorkPresence.Begin(Store, "Build assistant") with { State = AgentWorkPresenceState.Background }).Save(Store);
-        var stale = AgentWorkPresence.ReconcileStale(new StateStore(_root));
+        presence.Set(presence.Begin("Build assistant") with { State = AgentWorkPresenceState.Background });
+        var stale = new AgentWorkPresenceStore(Store).ReconcileStale();
         Assert.Equal(("Build assistant", AgentWorkPresenceState.Interrupted), (stale!.DisplayName, stale.State));
-        Assert.Null(AgentWorkPresence.ReconcileStale(Store));
+        Assert.Null(new AgentWorkPresenceStore(Store).ReconcileStale());
     }
 
     [Fact]
