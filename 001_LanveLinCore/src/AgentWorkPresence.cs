@@ -8,7 +8,7 @@ public sealed record AgentWorkPresence(string DisplayName, AgentWorkPresenceStat
 /// <summary>The persisted presence marker: written while work runs, removed when it ends, reconciled to interrupted on restart.</summary>
 public sealed class AgentWorkPresenceStore(StateStore store)
 {
-    public const string FileName = "agent-work-presence.json";
+    private const string FileName = "agent-work-presence.json";
     private const string Kind = "agent-work-presence";
 
     public AgentWorkPresence Begin(string displayName) => Set(new(displayName, AgentWorkPresenceState.Active, DateTimeOffset.UtcNow));
