@@ -45,7 +45,7 @@ public sealed class SemanticRetrievalCoordinator : IWorkspaceRetrievalProvider
     private bool _building;
 
     /// <param name="embeddingModelId">The identity the verified embedding provider reports; stored vectors of any other model are stale.</param>
-    public SemanticRetrievalCoordinator(KnowledgeIndex knowledge, string embeddingModelId)
+    public SemanticRetrievalCoordinator(KnowledgeIndex knowledge, string embeddingModelId = ModelRegistryV2.EmbeddingModelId)
     {
         _lexical = new LexicalWorkspaceRetrievalProvider(knowledge);
         if (string.IsNullOrWhiteSpace(embeddingModelId)) throw new ArgumentException("EMBEDDING_MODEL_ID_INVALID", nameof(embeddingModelId));
