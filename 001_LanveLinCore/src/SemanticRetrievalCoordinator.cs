@@ -52,7 +52,7 @@ public sealed class SemanticRetrievalCoordinator : IWorkspaceRetrievalProvider
         _embeddingModelId = embeddingModelId;
     }
 
-    public bool CachedIndexReady => _index is not null && _indexFingerprint == _fingerprint && _state.Documents.Count > 0;
+    public bool CachedIndexReady => _index is not null && _indexFingerprint == _fingerprint;
     public bool SemanticReady => CachedIndexReady && _provider is not null;
     public int EmbeddingDimensions => _index?.Dimensions ?? 0;
 
@@ -102,7 +102,7 @@ public sealed class SemanticRetrievalCoordinator : IWorkspaceRetrievalProvider
         if (loaded.Status == StateLoadStatus.Missing) return new(EmbeddingIndexLoadStatus.Missing, null, "EMBEDDING_INDEX_MISSING");
         if (loaded.Value is not { } snapshot) return new(EmbeddingIndexLoadStatus.Held, null, "EMBEDDING_INDEX_" + loaded.DiagnosticCode);
         if (snapshot.ModelId != _embeddingModelId) return new(EmbeddingIndexLoadStatus.Stale, null, "EMBEDDING_INDEX_MODEL_MISMATCH");
-        if (snapshot.Fingerprint != _fingerprint || _state.Documents.Count == 0) return new(EmbeddingIndexLoadStatus.Stale, null, "EMBEDDING_INDEX_KNOWLEDGE_CHANGED");
+        if (snapshot.Fingerprint != _fingerprint) return new(EmbeddingIndexLoadStatus.Stale, null, "EMBEDDING_INDEX_KNOWLEDGE_CHANGED");
         var index = new KnowledgeIntelligenceIndex(snapshot.Chunks);
         // A restored index serves only once a running embedding provider is attached to it.
         (_index, _indexFingerprint, _provider) = (index, snapshot.Fingerprint, null);
