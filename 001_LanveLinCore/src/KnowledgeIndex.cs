@@ -23,7 +23,7 @@ public static partial class StateValidators
 }
 
 /// <summary>The bounded lexical Knowledge index: admitted text files as documents of lines.</summary>
-public sealed partial class KnowledgeIndex
+public sealed class KnowledgeIndex
 {
     public const long MaxFileBytes = 2_000_000;
     private readonly List<KnowledgeDocumentState> _documents = [];
@@ -82,7 +82,7 @@ public sealed partial class KnowledgeIndex
     public void Clear() => _documents.Clear();
 
     internal static IEnumerable<string> Terms(string text) =>
-        TermPattern().Matches(text.ToLowerInvariant()).Select(x => x.Value).Where(x => x.Length > 1);
+        TermPattern.Matches(text.ToLowerInvariant()).Select(x => x.Value).Where(x => x.Length > 1);
 
     internal static string Snippet(string text)
     {
@@ -90,6 +90,5 @@ public sealed partial class KnowledgeIndex
         return trimmed.Length > 400 ? trimmed[..400] : trimmed;
     }
 
-    [GeneratedRegex(@"[\p{L}\p{N}_]+")]
-    private static partial Regex TermPattern();
+    private static readonly Regex TermPattern = new(@"[\p{L}\p{N}_]+", RegexOptions.Compiled);
 }
