@@ -49,11 +49,8 @@ public sealed class KnowledgeIndex
         if (string.IsNullOrWhiteSpace(sourceKind)) throw new InvalidDataException("KNOWLEDGE_SOURCE_KIND_INVALID");
         if (text.Contains('\0')) throw new InvalidDataException("KNOWLEDGE_FILE_NOT_TEXT");
         string[] lines = text.ReplaceLineEndings("\n").TrimEnd('\n').Split('\n');
-        return new(ContentId(lines), displayName, sourceKind, lines);
+        return new(Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join('\n', lines)))), displayName, sourceKind, lines);
     }
-
-    internal static string ContentId(IEnumerable<string> lines) =>
-        Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join('\n', lines))));
 
     /// <summary>Lines ranked by how many distinct query terms they hold, then by how often; ties keep document order.</summary>
     public IReadOnlyList<Citation> Search(string query, int limit)
