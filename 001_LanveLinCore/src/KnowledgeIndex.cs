@@ -23,7 +23,7 @@ public static partial class StateValidators
 }
 
 /// <summary>The bounded lexical Knowledge index: admitted text files as documents of lines.</summary>
-public sealed partial class KnowledgeIndex
+public sealed class KnowledgeIndex
 {
     public const long MaxFileBytes = 2_000_000;
     private readonly List<KnowledgeDocumentState> _documents = [];
@@ -49,11 +49,8 @@ public sealed partial class KnowledgeIndex
         if (string.IsNullOrWhiteSpace(sourceKind)) throw new InvalidDataException("KNOWLEDGE_SOURCE_KIND_INVALID");
         if (text.Contains('\0')) throw new InvalidDataException("KNOWLEDGE_FILE_NOT_TEXT");
         string[] lines = text.ReplaceLineEndings("\n").TrimEnd('\n').Split('\n');
-        return new(ContentId(lines), displayName, sourceKind, lines);
+        return new(Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join('\n', lines)))), displayName, sourceKind, lines);
     }
-
-    internal static string ContentId(IEnumerable<string> lines) =>
-        Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join('\n', lines))));
 
     /// <summary>Lines ranked by how many distinct query terms they hold, then by how often; ties keep document order.</summary>
     public IReadOnlyList<Citation> Search(string query, int limit)
@@ -82,7 +79,7 @@ public sealed partial class KnowledgeIndex
     public void Clear() => _documents.Clear();
 
     internal static IEnumerable<string> Terms(string text) =>
-        TermPattern().Matches(text.ToLowerInvariant()).Select(x => x.Value).Where(x => x.Length > 1);
+        TermPattern.Matches(text.ToLowerInvariant()).Select(x => x.Value).Where(x => x.Length > 1);
 
     internal static string Snippet(string text)
     {
@@ -90,6 +87,5 @@ public sealed partial class KnowledgeIndex
         return trimmed.Length > 400 ? trimmed[..400] : trimmed;
     }
 
-    [GeneratedRegex(@"[\p{L}\p{N}_]+")]
-    private static partial Regex TermPattern();
+    private static readonly Regex TermPattern = new(@"[\p{L}\p{N}_]+", RegexOptions.Compiled);
 }
