@@ -45,6 +45,7 @@ public partial class MainWindow
             EvidenceCount: evidenceCount,
             RunActive: _active is not null,
             RecoveryActive: recoveryActive));
+        ShellExperienceHost.Apply(experience);
         var projectProductState = ProductionStateVocabulary.Project(sessionSnapshot, conversationRestored);
         ShellSessionState.Text = $"{projectProductState.SessionLabel} • {finalTruth.StorageLabel}";
         ShellModelState.Text = finalTruth.IntelligenceLabel;
@@ -266,6 +267,11 @@ public partial class MainWindow
         boundaryStack.Children.Add(StateLine("Route", CaptureProductTruth().RouteUsable ? "QUALIFIED ROUTE AVAILABLE" : "NO USABLE ROUTE"));
         boundary.Child = boundaryStack;
         host.Children.Add(boundary);
+        AppendAgentTemplateExperience(host);
+        AppendWave6WorkforceStudio(host);
+        foreach (var (kind, entries) in new[] { ("Tool", _actionRegistry.Tools), ("Agent", _actionRegistry.Agents), ("Adapter", _actionRegistry.Adapters) })
+            foreach (var entry in entries)
+                host.Children.Add(CapabilityCard(kind, entry.Id, entry.Id, entry.State, entry.Qualified, "Runs only with explicit ProjectGuard authority.", "Needs qualification evidence before use."));
     }
 
     private void RenderGuardCockpit(StackPanel host)

@@ -161,7 +161,7 @@ public partial class MainWindow
             await SignInToGitHubAsync(config, _active!.Token);
             var repository = ChooseGitHubRepository(await _finalGitHub.ListRepositoriesAsync(config, _active.Token));
             if (repository is null) { CompleteExplicitUserAction(network, "CANCELLED"); return; }
-            var path = await _finalGitHub.CloneAsync(config, repository, _finalStorage.Layout.Projects, _active.Token);
+            var path = await _finalGitHub.CloneAsync(config, repository, _finalStorage!.Layout.Projects, _active.Token);
             CompleteExplicitUserAction(network, "SUCCESS");
             ConnectProject(path, true);
         }

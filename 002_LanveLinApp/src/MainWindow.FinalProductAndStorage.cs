@@ -13,6 +13,7 @@ using Microsoft.Win32;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using LanveLin.Core;
+using ActivityKind = LanveLin.Core.ActivityKind;
 
 public partial class MainWindow
 {

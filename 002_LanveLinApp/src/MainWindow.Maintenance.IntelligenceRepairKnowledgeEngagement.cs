@@ -69,6 +69,7 @@ public partial class MainWindow
 		var actions = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };
 		actions.Children.Add(StudioButton("Set up Qwen", ModelsProduct_Click));
 		actions.Children.Add(StudioButton("Register local GGUF", RegisterLocalGguf_Click));
+		actions.Children.Add(StudioButton("Save registry", (_, _) => SaveIntelligencePlatform()));
 		actions.Children.Add(StudioButton("Connections", (_, _) => ShowSection(ProductSection.Integrations)));
 		actions.Children.Add(StudioButton("Refresh", (_, _) => RefreshIntelligenceAndConnections()));
 		host.Children.Add(actions);

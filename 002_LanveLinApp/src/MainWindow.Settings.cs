@@ -59,6 +59,7 @@ public partial class MainWindow
         var panel = new StackPanel();
         panel.Children.Add(Label("CONNECTED SERVICES", 18, true));
         panel.Children.Add(StateLine("Operating mode", SyrinexProductPolicy.CustomerLabel(_operatingMode)));
+        panel.Children.Add(StateLine("Connected mode", ConnectedModeLabel(_connectedMode)));
         panel.Children.Add(StateLine("Providers", $"{ConnectedProviders.Items.Count(x => x.State == ConnectedProviderLifecycleState.Enabled)} enabled / {ConnectedProviders.Items.Count} staged"));
         panel.Children.Add(StudioButton("Open Connected", (_, _) => ShowSection(ProductSection.Connections)));
         return WrapSettingsCard(panel);
@@ -114,6 +115,7 @@ public partial class MainWindow
 
     private void SaveLocalProfile_Click(object sender, RoutedEventArgs e)
     {
+        if (_finalProfileStore is null) return;
         var startup = _settingsStartup?.SelectedIndex == 1 ? LocalStartupBehavior.ResumeLastWorkspace : LocalStartupBehavior.OpenHome;
         try
         {

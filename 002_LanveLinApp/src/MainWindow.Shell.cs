@@ -65,6 +65,13 @@ public partial class MainWindow
 
     private void ApplyCustomerFacingCopy() => Title = "SYRINEX-AI • " + SyrinexProductPolicy.CustomerLabel(_operatingMode);
 
+    private void ClearQueuedFollowUps_Click(object sender, RoutedEventArgs e)
+    {
+        if (_activeConversationId is null) return;
+        ClearFollowUpsForConversation(_activeConversationId);
+        Status.Text = "Queued follow-ups cleared";
+    }
+
     private void ConfigureWorkProductUx() => ConfigureWorkspaceWorkProductSurface();
 
     private void PublishActivity(ActivityKind kind, ActivitySeverity severity, string title, string detail, string? evidenceReference = null)

@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     private readonly ActivityTimelineRepository _activity;
     private readonly AgentWorkPresenceStore _agentWorkPresenceStore;
     private AgentWorkPresence? _agentWorkPresence;
-    private readonly IRuntimeProviderGateway _gateway;
+    private readonly LlamaCppProviderGateway _gateway;
     private readonly int _port;
     private readonly KnowledgeIndex _index = new();
     private readonly ConversationRepository _conversations;
@@ -164,6 +164,7 @@ public partial class MainWindow : Window
         RefreshKnowledgeList();
         RefreshConversationList();
         ShowSection(ProductSection.Home);
+        _ = ReconcileFullProductStateAfterLoadAsync();
     }
 
     private int EmbeddingPort { get; }
