@@ -27,8 +27,10 @@ public sealed record ConnectedProviderQualificationEvidence(
 
 public static partial class ConnectedProviderPolicy
 {
-    [GeneratedRegex("^[a-z0-9][a-z0-9._-]{0,63}$")] private static partial Regex IdPattern();
-    [GeneratedRegex("^[A-Za-z0-9_.-]{1,128}$")] internal static partial Regex CredentialReferencePattern();
+    private static readonly Regex Id = new("^[a-z0-9][a-z0-9._-]{0,63}$", RegexOptions.Compiled);
+    private static readonly Regex CredentialReference = new("^[A-Za-z0-9_.-]{1,128}$", RegexOptions.Compiled);
+    private static Regex IdPattern() => Id;
+    internal static Regex CredentialReferencePattern() => CredentialReference;
 
     /// <summary>Throws CONNECTED_PROVIDER_*_INVALID; https is required except on a loopback endpoint.</summary>
     public static void Validate(ConnectedProviderConfiguration value)
