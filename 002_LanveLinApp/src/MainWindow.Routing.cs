@@ -26,7 +26,8 @@ public partial class MainWindow
     {
         if (WorkModeSelector.SelectedItem is not SyrinexWorkModeContract contract) return;
         _currentWorkMode = contract.Mode;
-        RefreshAll();
+        // The first selection is made while the window is being built, before there is state to show.
+        if (IsLoaded) RefreshAll();
     }
 
     private string CurrentWorkModeInstruction() => SyrinexWorkModeCatalog.Get(_currentWorkMode).Instruction;

@@ -159,11 +159,11 @@ public partial class MainWindow : Window
             ReloadTranscriptFromActive();
         }
         _workspaceReconciliationCompleted = true;
-        RunFinalProductFirstRunIfNeeded();
-        RunOnboardingIfNeeded();
         RefreshKnowledgeList();
         RefreshConversationList();
         ShowSection(ProductSection.Home);
+        RunFinalProductFirstRunIfNeeded();
+        RunOnboardingIfNeeded();
         _ = ReconcileFullProductStateAfterLoadAsync();
     }
 
