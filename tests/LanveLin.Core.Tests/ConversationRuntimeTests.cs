@@ -118,6 +118,35 @@ public sealed class ConversationRuntimeTests
         Assert.Equal(GatewayRuntimeState.Unavailable, runtime.State);
     }
 
+    private sealed class EmptyAnswerGateway : IRuntimeProviderGateway
+    {
+        public string ProviderId => ProviderRegistry.LlamaCppProviderId;
+        public string RuntimeIdentity => ProviderRegistry.LlamaCppRuntimePin;
+        public GatewayRuntimeState State => GatewayRuntimeState.Ready;
+        public Task EnsureReadyAsync(string runtimeExecutable, string modelPath, int port, CancellationToken ct) => Task.CompletedTask;
+        public Task<string> GenerateAsync(int port, ContextPlan plan, IReadOnlyList<Citation> citations, Action<string>? onDelta, CancellationToken ct) => Task.FromResult(" ");
+        public Task StopAsync() => Task.CompletedTask;
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    [Fact]
+    public async Task FailedOrEmptyTurnsKeepTheUserTurnWithoutAnAnswer()
+    {
+        string folder = StandIn.TempFolder();
+        var repository = new ConversationRepository(new StateStore(folder));
+        var retrieval = new FixedWorkspaceRetrievalProvider([new Citation("notes.md", 3, "Atlas ships in May.")]);
+        await using var gateway = Gateway();
+        var service = new WorkspaceGenerationService(repository, retrieval, gateway);
+        var failed = await Assert.ThrowsAsync<InvalidOperationException>(() => service.GenerateAsync(Path.Combine(folder, "absent"), StandIn.ModelFile(folder), StandIn.FreePort(), "When?", _ => { }, CancellationToken.None));
+        Assert.Equal("LLAMA_RUNTIME_MISSING", failed.Message);
+        Assert.Equal(GatewayRuntimeState.Unavailable, gateway.State);
+
+        var empty = new WorkspaceGenerationService(repository, retrieval, new EmptyAnswerGateway());
+        var refused = await Assert.ThrowsAsync<InvalidDataException>(() => empty.GenerateAsync("runtime", "model", 8080, "And now?", _ => { }, CancellationToken.None));
+        Assert.Equal("GENERATION_EMPTY_RESPONSE", refused.Message);
+        Assert.Equal([("user", "When?"), ("user", "And now?")], repository.Active!.Entries.Select(x => (x.Role, x.Text)));
+    }
+
     [Fact]
     public void ConversationsAreCreatedRenamedSearchedSelectedAndReloaded()
     {
