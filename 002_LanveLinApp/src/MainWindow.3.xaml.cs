@@ -412,19 +412,7 @@ public partial class MainWindow : Window
         string activeRouteDisplay;
         if (_finalIntelligenceHub is not null && _finalConnectedCapabilities is not null)
         {
-            var contract = SyrinexWorkModeCatalog.Get(_currentWorkMode);
-            var candidates = new List<SyrinexRouteCandidate>();
-            // The local Qwen route only qualifies while local chat is actually usable.
-            candidates.AddRange(_finalIntelligenceHub.LocalRouteCandidates(id =>
-                id.Equals("model.chat.qwen3-8b", StringComparison.OrdinalIgnoreCase) && localAi.LocalChatUsable));
-            candidates.AddRange(_finalConnectedCapabilities.RouteCandidates(ConnectedProviders.Items));
-            // In auto mode no route is preferred. Otherwise, unset selections fall back to the
-            // llama.cpp provider and the Qwen model id.
-            var preferredRouteId = _routeSelectionAuto ? null : candidates.FirstOrDefault(x =>
-                x.Role == contract.Role && string.Equals(x.ProviderId, _selectedRouteProviderId ?? "provider.llamacpp", StringComparison.OrdinalIgnoreCase) &&
-                string.Equals(x.ModelId, _selectedRouteModelId ?? "model.chat.qwen3-8b", StringComparison.OrdinalIgnoreCase))?.Id;
-            var decision = SyrinexCapabilityRouter.Select(new SyrinexCapabilityRouteRequest("truth-route", contract.Role, _operatingMode,
-                preferredRouteId, _routeSelectionAuto, false, _operatingMode != SyrinexOperatingMode.Offline, HasStagedContext), candidates);
+            var (contract, decision) = SelectCurrentRoute("truth-route", localAi.LocalChatUsable);
             anyConnectedCandidate = decision.Allowed && decision.Candidate is not null;
             // These reason strings must match the ones the router returns exactly. An unknown
             // reason falls to the generic "no qualified route" text.

@@ -43,20 +43,32 @@ public partial class MainWindow
         catch (Exception ex) { Status.Text = "No reviewable change set: " + OutputSecurityRedactor.Redact(ex.Message); }
     }
 
-    private SyrinexRoutePlan BuildCurrentRoutePlan(string prompt)
+    /// <summary>
+    /// Asks the capability router for the current work mode's route among the local candidates
+    /// and the qualified connected ones; CaptureProductTruth and the send path share it.
+    /// </summary>
+    private (SyrinexWorkModeContract Contract, SyrinexCapabilityRouteDecision Decision) SelectCurrentRoute(string requestId, bool localChatUsable)
     {
         var contract = SyrinexWorkModeCatalog.Get(_currentWorkMode);
-        var localUsable = CaptureLocalAiReadiness(false).LocalChatUsable;
         var candidates = new List<SyrinexRouteCandidate>();
+        // The local Qwen route only qualifies while local chat is actually usable.
         if (_finalIntelligenceHub is not null)
-            candidates.AddRange(_finalIntelligenceHub.LocalRouteCandidates(id => id.Equals("model.chat.qwen3-8b", StringComparison.OrdinalIgnoreCase) && localUsable));
+            candidates.AddRange(_finalIntelligenceHub.LocalRouteCandidates(id =>
+                id.Equals("model.chat.qwen3-8b", StringComparison.OrdinalIgnoreCase) && localChatUsable));
         if (_finalConnectedCapabilities is not null)
             candidates.AddRange(_finalConnectedCapabilities.RouteCandidates(ConnectedProviders.Items));
+        // In auto mode no route is preferred. Otherwise, unset selections fall back to the
+        // llama.cpp provider and the Qwen model id.
         var preferredRouteId = _routeSelectionAuto ? null : candidates.FirstOrDefault(x =>
             x.Role == contract.Role && string.Equals(x.ProviderId, _selectedRouteProviderId ?? "provider.llamacpp", StringComparison.OrdinalIgnoreCase) &&
             string.Equals(x.ModelId, _selectedRouteModelId ?? "model.chat.qwen3-8b", StringComparison.OrdinalIgnoreCase))?.Id;
-        var decision = SyrinexCapabilityRouter.Select(new SyrinexCapabilityRouteRequest("send-" + Guid.NewGuid().ToString("N"), contract.Role, _operatingMode,
-            preferredRouteId, _routeSelectionAuto, false, _operatingMode != SyrinexOperatingMode.Offline, HasStagedContext), candidates);
+        return (contract, SyrinexCapabilityRouter.Select(new SyrinexCapabilityRouteRequest(requestId, contract.Role, _operatingMode,
+            preferredRouteId, _routeSelectionAuto, false, _operatingMode != SyrinexOperatingMode.Offline, HasStagedContext), candidates));
+    }
+
+    private SyrinexRoutePlan BuildCurrentRoutePlan(string prompt)
+    {
+        var decision = SelectCurrentRoute("send-" + Guid.NewGuid().ToString("N"), CaptureLocalAiReadiness(false).LocalChatUsable).Decision;
         if (!decision.Allowed || decision.Candidate is null) throw new InvalidOperationException(decision.Reason);
         return new SyrinexRoutePlan(decision.Candidate.ProviderId, decision.Candidate.ModelId, decision.Candidate.External, _operatingMode);
     }

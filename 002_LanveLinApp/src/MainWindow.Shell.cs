@@ -52,10 +52,9 @@ public partial class MainWindow
 
     private void ApplyPageContextStatus(ProductSection section)
     {
-        var truth = CaptureProductTruth();
         Status.Text = section switch
         {
-            ProductSection.Chat => truth.RouteUsable ? "Ready • " + truth.RouteLabel : "Set up AI before Chat can begin",
+            ProductSection.Chat => CaptureProductTruth() is { RouteUsable: true } truth ? "Ready • " + truth.RouteLabel : "Set up AI before Chat can begin",
             ProductSection.Projects => _project is null ? "No project connected" : "Project connected read-only",
             ProductSection.Knowledge => $"{_index.DocumentCount} Knowledge source(s) • {_index.Count} lines",
             ProductSection.Privacy => $"{_productAuthority.Receipts.Count} ProjectGuard receipt(s) this session",
