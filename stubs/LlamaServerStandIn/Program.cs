@@ -35,9 +35,16 @@ if (model is null || !File.Exists(model))
     return 1;
 }
 string modelId = Path.GetFileName(model);
-var listener = new HttpListener();
-listener.Prefixes.Add($"http://{host}:{port}/");
-listener.Start();
+HttpListener listener;
+for (int attempt = 1; ; attempt++)
+{
+    listener = new HttpListener();
+    listener.Prefixes.Add($"http://{host}:{port}/");
+    // On Linux HttpListener.Start can throw when a health poll connects while it is still setting
+    // up, and the port can stay busy for a moment after that; the listener is then started again.
+    try { listener.Start(); break; }
+    catch (Exception ex) when (ex is ArgumentNullException or HttpListenerException && attempt < 10) { listener.Close(); await Task.Delay(100); }
+}
 Console.WriteLine($"server listening on http://{host}:{port} model {modelId}{(embeddings ? " (embeddings)" : "")}");
 while (true)
 {
