@@ -10,13 +10,26 @@ internal static class StandIn
         AppContext.BaseDirectory.Replace(Path.Combine("tests", "LanveLin.Core.Tests"), Path.Combine("stubs", "LlamaServerStandIn")),
         OperatingSystem.IsWindows() ? "LlamaServerStandIn.exe" : "LlamaServerStandIn");
 
+    private static int _nextPort = 20000 + Random.Shared.Next(8000);
+
+    /// <summary>
+    /// A free port below the ephemeral range, so that no outgoing connection of a parallel test
+    /// takes it between this check and the stand-in's start.
+    /// </summary>
     public static int FreePort()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        while (true)
+        {
+            int port = Interlocked.Increment(ref _nextPort);
+            try
+            {
+                var listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                listener.Stop();
+                return port;
+            }
+            catch (SocketException) { }
+        }
     }
 
     public static string TempFolder()
