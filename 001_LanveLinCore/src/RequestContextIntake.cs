@@ -37,7 +37,8 @@ public sealed class RequestContextIntake
     {
         var file = ProjectGuard.ValidateRegularFile(path, KnowledgeIndex.MaxFileBytes, TextExtensions);
         var document = KnowledgeIndex.CreateDocument(file.Name, sourceKind, File.ReadAllText(file.FullName, Encoding.UTF8));
-        return Stage(new(NewId(), file.Name, kind, ContextIntakeState.Ready, file.Length, provenance, document.Id, false, false), document);
+        string sha = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(file.FullName)));
+        return Stage(new(NewId(), file.Name, kind, ContextIntakeState.Ready, file.Length, provenance, sha, false, false), document);
     }
 
     public StagedContextSource StageKnowledge(KnowledgeDocumentState document)

@@ -235,6 +235,11 @@ public partial class MainWindow
             return;
         if (!EnsureContextIntakeReadyForSend())
             return;
+        if (_currentWorkMode is SyrinexWorkMode.WorkOnProject or SyrinexWorkMode.ChangeWithPlan && _project is null)
+        {
+            Status.Text = "Open a Project before using this Work Mode.";
+            return;
+        }
         WorkspaceGenerationService generation = ProductWorkspaceGenerationForCurrentContext();
         _retryPrompt = null;
         RetryButton.Visibility = Visibility.Collapsed;
@@ -314,8 +319,7 @@ public partial class MainWindow
             // turn began.
             _retryPrompt = prompt;
             RetryButton.Visibility = Visibility.Visible;
-            _history.Add("assistant", message);
-            PersistConversation();
+            PersistStoppedTurn(prompt, message);
             ReloadTranscriptFromActive();
             Status.Text = code == "AUTHORITY-DENIED"
                 ? "Action denied by user authority"
@@ -334,8 +338,7 @@ public partial class MainWindow
             string message = "[" + code + "] Response could not complete. Retry is safe. Details: " + DiagnosticRedactor.Redact(ex.Message);
             _retryPrompt = prompt;
             RetryButton.Visibility = Visibility.Visible;
-            _history.Add("assistant", message);
-            PersistConversation();
+            PersistStoppedTurn(prompt, message);
             ReloadTranscriptFromActive();
             Status.Text = "Operation stopped safely";
         }
@@ -348,6 +351,19 @@ public partial class MainWindow
             EndChatTurn();
             RefreshSemanticProductState();
         }
+    }
+
+    /// <summary>
+    /// Appends a stopped turn's reply to the stored conversation, after every earlier entry and the
+    /// user's prompt, which the generation service has already stored unless the turn stopped
+    /// before it.
+    /// </summary>
+    private void PersistStoppedTurn(string prompt, string reply)
+    {
+        ConversationEngine conversation = new(_conversations, null);
+        if (conversation.EnsureActive().Entries.LastOrDefault() is not { Role: "user" } last || last.Text != prompt)
+            conversation.CommitUser(prompt);
+        conversation.CommitAssistant(reply);
     }
 
     private void RetryProduct_Click(object sender, RoutedEventArgs e)

@@ -98,8 +98,8 @@ public partial class MainWindow
         SyrinexRoutePlan route;
         try { route = BuildCurrentRoutePlan(Prompt.Text.Trim()); }
         catch (Exception ex) { Status.Text = "Route unavailable: " + OutputSecurityRedactor.Redact(ex.Message); return; }
-        // A turn belongs to a conversation, so the first send of a session opens one.
-        _activeConversationId ??= (_conversations.Active ?? _conversations.New()).Id;
+        // A turn belongs to a conversation, so the first send of an empty session opens a new one.
+        _activeConversationId ??= _conversations.New().Id;
         if (route.External) SendConnectedProduct_Click(sender, e, route);
         else SendProduct_Click(sender, e);
     }

@@ -98,7 +98,8 @@ public sealed class KnowledgeTests : IDisposable
 
         var item = intake.Get(file.Item.Id).Item;
         Assert.Equal(("spec.txt", ContextIntakeState.Ready, 33L), (item.DisplayName, item.State, item.Bytes));
-        Assert.Equal(64, item.ContentSha256!.Length);
+        // The file's own bytes, as sha256sum gives them.
+        Assert.Equal("c033f1158280cd03964b75d1b4c10393faa9e0cf9afd4848cd94efc4d9e378d5", item.ContentSha256);
         Assert.True(image.Item.RequiresVision && !image.Item.VisionAvailable);
         Assert.Throws<InvalidOperationException>(intake.EnsureReadyForGeneration);
         Assert.True(intake.Remove(image.Item.Id));
