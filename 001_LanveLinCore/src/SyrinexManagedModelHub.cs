@@ -91,6 +91,16 @@ public sealed class SyrinexManagedModelHub(StateStore store, string modelRoot)
         return [.. pinned, .. _models.Where(x => x.Stage == SyrinexManagedModelStage.RuntimeProven).SelectMany(x => x.Roles.Select(role => Candidate(x.ModelId, role)))];
     }
 
+    /// <summary>A gateway that runs a RuntimeProven managed model for a chat turn, and the stored copy it loads.</summary>
+    public (LlamaCppProviderGateway Gateway, string ArtifactPath) ChatRuntime(string modelId)
+    {
+        var model = _models.FirstOrDefault(x => x.ModelId.Equals(modelId, StringComparison.OrdinalIgnoreCase) && x.Stage == SyrinexManagedModelStage.RuntimeProven)
+            ?? throw new KeyNotFoundException("MANAGED_MODEL_NOT_PROVEN");
+        var registry = new ModelRegistryV2();
+        registry.Register(model.Descriptor);
+        return (new LlamaCppProviderGateway(model.ModelId, registry, new ProviderRegistry()), Path.Combine(modelRoot, model.Descriptor.FileName));
+    }
+
     private static SyrinexRouteCandidate Candidate(string modelId, SyrinexCapabilityRole role) =>
         new($"local:{ProviderRegistry.LlamaCppProviderId}:{modelId}:{role}".ToLowerInvariant(), role, ProviderRegistry.LlamaCppProviderId, modelId, "runtime.llamacpp." + ProviderRegistry.LlamaCppRuntimePin, false);
 

@@ -226,12 +226,19 @@ public partial class MainWindow
         return kind + ":" + digest[..32];
     }
 
-    private async void SendProduct_Click(object sender, RoutedEventArgs e)
+    private void SendProduct_Click(object sender, RoutedEventArgs e) => SendProduct_Click(sender, e, null);
+
+    /// <summary>
+    /// Sends a local turn: on the pinned Qwen model, or on the runtime-proven managed model that the
+    /// route names, in a gateway of its own on the same loopback port.
+    /// </summary>
+    private async void SendProduct_Click(object sender, RoutedEventArgs e, SyrinexRoutePlan? route)
     {
         string prompt = Prompt.Text.Trim();
-        // A send is ignored when the prompt is blank, a turn is already running, no model is
-        // selected, or local AI is reported unusable.
-        if (prompt.Length == 0 || _active != null || _model == null || !CaptureProductTruth().LocalAiUsable)
+        SyrinexManagedModel? managed = route is null ? null : _finalIntelligenceHub?.ManagedModels.FirstOrDefault(x => x.ModelId.Equals(route.ModelId, StringComparison.OrdinalIgnoreCase));
+        // A send is ignored when the prompt is blank, a turn is already running, or, on the Qwen
+        // route, no model is selected or local AI is reported unusable.
+        if (prompt.Length == 0 || _active != null || managed is null && (_model == null || !CaptureProductTruth().LocalAiUsable))
             return;
         if (!EnsureContextIntakeReadyForSend())
             return;
@@ -240,7 +247,11 @@ public partial class MainWindow
             Status.Text = "Open a Project before using this Work Mode.";
             return;
         }
-        WorkspaceGenerationService generation = ProductWorkspaceGenerationForCurrentContext();
+        LlamaCppProviderGateway? managedGateway = null;
+        string modelPath = _model!;
+        if (managed is not null) (managedGateway, modelPath) = _finalIntelligenceHub!.ChatRuntime(managed.ModelId);
+        string label = managed is null ? "LOCAL • QWEN3" : "LOCAL • " + managed.DisplayName;
+        WorkspaceGenerationService generation = ProductWorkspaceGenerationForCurrentContext(managedGateway);
         _retryPrompt = null;
         RetryButton.Visibility = Visibility.Collapsed;
         BeginChatTurn("Preparing governed local response…");
@@ -253,7 +264,7 @@ public partial class MainWindow
         bool networkDone = false;
         // The empty assistant row is added first so streamed deltas can replace it in place by
         // index.
-        int transcriptIndex = AddAssistantTranscript(string.Empty, "LOCAL • QWEN3");
+        int transcriptIndex = AddAssistantTranscript(string.Empty, label);
         System.Text.StringBuilder streamed = new();
         try
         {
@@ -263,24 +274,26 @@ public partial class MainWindow
             processAction = actions.ProcessAction;
             networkAction = actions.NetworkAction;
             string runtimePath = Path.Combine(AppContext.BaseDirectory, "runtime", "llama-server.exe");
+            // The managed model's server takes the loopback port that the Qwen runtime holds.
+            if (managedGateway is not null) await _gateway.StopAsync();
             Status.Text = "Starting pinned local provider…";
             var result = await generation.GenerateAsync(
                 runtimePath,
-                _model,
+                modelPath,
                 _port,
                 prompt,
                 delta => Dispatcher.Invoke(() =>
                 {
                     streamed.Append(delta);
-                    ReplaceAssistantTranscript(transcriptIndex, streamed.ToString(), "LOCAL • QWEN3");
+                    ReplaceAssistantTranscript(transcriptIndex, streamed.ToString(), label);
                     Transcript.ScrollIntoView(Transcript.Items[transcriptIndex]!);
                 }),
                 _active.Token,
                 CurrentWorkModeInstruction());
             // The final answer replaces the streamed text, so the transcript ends with the result
             // rather than the concatenated deltas.
-            ReplaceAssistantTranscript(transcriptIndex, result.Answer, "LOCAL • QWEN3");
-            BindCompletedWorkModeOutput(result.Answer,"provider.llamacpp","model.chat.qwen3-8b");
+            ReplaceAssistantTranscript(transcriptIndex, result.Answer, label);
+            BindCompletedWorkModeOutput(result.Answer,"provider.llamacpp",managed?.ModelId ?? "model.chat.qwen3-8b");
             _retryPrompt = null;
             RetryButton.Visibility = Visibility.Collapsed;
             // The done flags record which receipts were already written. If a later step throws,
@@ -348,6 +361,7 @@ public partial class MainWindow
             // the list and state refresh.
             SyncHistoryFromActive();
             RefreshConversationList(null);
+            if (managedGateway is not null) await managedGateway.DisposeAsync();
             EndChatTurn();
             RefreshSemanticProductState();
         }

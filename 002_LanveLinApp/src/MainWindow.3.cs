@@ -255,7 +255,7 @@ public partial class MainWindow : Window
         try{_contextIntake.EnsureReadyForGeneration();return true;}
         catch(InvalidOperationException){Status.Text="One or more attached items cannot be analyzed by the current route. Inspect or remove unavailable context before sending.";return false;}
     }
-    private WorkspaceGenerationService ProductWorkspaceGenerationForCurrentContext()
+    private WorkspaceGenerationService ProductWorkspaceGenerationForCurrentContext(IRuntimeProviderGateway? gateway = null)
     {
         // The project work modes require a connected project and throw without one. Other modes
         // use semantic retrieval.
@@ -266,7 +266,7 @@ public partial class MainWindow : Window
         if(_contextIntake.Count>0)baseRetrieval=_contextIntake.WrapRetrieval(baseRetrieval);
         // Provisioning is supplied only for semantic retrieval. The project modes pass null.
         Func<CancellationToken,Task>? provisioning=_currentWorkMode is SyrinexWorkMode.WorkOnProject or SyrinexWorkMode.ChangeWithPlan?null:PrepareSemanticRetrievalForGenerationAsync;
-        return new(_conversations,baseRetrieval,_gateway,provisioning);
+        return new(_conversations,baseRetrieval,gateway ?? _gateway,provisioning);
     }
     /// <summary>
     /// Context applies to a single request, so it is cleared after a successful send.

@@ -243,6 +243,9 @@ public partial class MainWindow
         try
         {
             var exe = Path.Combine(AppContext.BaseDirectory, "runtime", "llama-server.exe");
+            // The probes start their own server on the chat runtime's port, so a chat runtime left
+            // running by an earlier turn is stopped first.
+            await _gateway.StopAsync();
             var model = await _finalIntelligenceHub.QualifyAsync(modelId, new ManagedModelRuntimeProbe(exe, _port), new ManagedModelRoleProbe(exe, _port), _active!.Token);
             outcome = "SUCCESS";
             Status.Text = model.DisplayName + " • " + model.Stage.ToString().ToUpperInvariant();

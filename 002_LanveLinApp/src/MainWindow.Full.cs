@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         RefreshContextChips();
         RefreshFollowUpQueueUi();
         if (route.External) SendConnectedProduct_Click(SendButton, new RoutedEventArgs(), route);
-        else SendProduct_Click(SendButton, new RoutedEventArgs());
+        else SendProduct_Click(SendButton, new RoutedEventArgs(), route);
     }
     private void ClearFollowUpsForConversation(string conversationId)
     {
@@ -299,9 +299,12 @@ public partial class MainWindow : Window
         _operatingMode = preferences.Mode;
         _connectedMode = SyrinexProductPolicy.ToConnectedMode(_operatingMode);
         _routeSelectionAuto = preferences.AutoRouting;
-        // The local provider is stored as null in memory. PersistFullProductPreferences maps null
-        // back to "provider.llamacpp", so the two methods round-trip.
-        _selectedRouteProviderId = string.Equals(preferences.PreferredProviderId, "provider.llamacpp", StringComparison.OrdinalIgnoreCase) ? null : preferences.PreferredProviderId;
+        // A manual route is restored with its model, as SelectRouteProvider derives it, so that
+        // RefreshRouteSelector selects it again.
+        _selectedRouteProviderId = preferences.PreferredProviderId;
+        _selectedRouteModelId = preferences.PreferredProviderId is not { } providerId ? null
+            : providerId.Equals("provider.llamacpp", StringComparison.OrdinalIgnoreCase) ? "model.chat.qwen3-8b"
+            : ConnectedProviders.Items.FirstOrDefault(x => x.Id.Equals(providerId, StringComparison.OrdinalIgnoreCase))?.ModelId;
     }
     private void PersistFullProductPreferences()
     {

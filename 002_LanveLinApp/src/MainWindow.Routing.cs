@@ -101,6 +101,6 @@ public partial class MainWindow
         // A turn belongs to a conversation, so the first send of an empty session opens a new one.
         _activeConversationId ??= _conversations.New().Id;
         if (route.External) SendConnectedProduct_Click(sender, e, route);
-        else SendProduct_Click(sender, e);
+        else SendProduct_Click(sender, e, route);
     }
 }

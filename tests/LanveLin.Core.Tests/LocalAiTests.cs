@@ -125,4 +125,24 @@ public sealed class LocalAiTests : IDisposable
         File.AppendAllText(Path.Combine(modelRoot, proven.Descriptor.FileName), "x");
         Assert.Equal("MANAGED_MODEL_IDENTITY_MISMATCH", (await Assert.ThrowsAsync<InvalidDataException>(() => Qualify(true))).Message);
     }
+
+    [Fact]
+    public async Task ManagedModel_ChosenAsRouteAnswersAChatTurnUnderItsOwnId()
+    {
+        var store = new StateStore(Path.Combine(_dir, "state"));
+        var hub = new SyrinexManagedModelHub(store, Path.Combine(_dir, "models"));
+        var model = await hub.ImportAsync(Gguf(RandomNumberGenerator.GetBytes(4096), "writer.gguf"), "Writer", "MIT", ModelCapability.Chat, [SyrinexCapabilityRole.ResearchInterpretation], CancellationToken.None);
+        Assert.Equal("MANAGED_MODEL_NOT_PROVEN", Assert.Throws<KeyNotFoundException>(() => hub.ChatRuntime(model.ModelId)).Message);
+        await hub.QualifyAsync(model.ModelId, new RuntimeProbe(true), new RoleProbe(), CancellationToken.None);
+
+        var (gateway, artifact) = hub.ChatRuntime(model.ModelId);
+        await using (gateway)
+        {
+            var conversations = new ConversationRepository(store);
+            var service = new WorkspaceGenerationService(conversations, new FixedWorkspaceRetrievalProvider([]), gateway);
+            var result = await service.GenerateAsync(StandIn.Executable, artifact, StandIn.FreePort(), "Draft the memo", _ => { }, CancellationToken.None);
+            Assert.Equal(("You said: Draft the memo", model.ModelId), (result.Answer, result.Receipt.ModelId));
+            Assert.Equal(2, conversations.Active!.Entries.Count);
+        }
+    }
 }
