@@ -23,14 +23,16 @@ public partial class MainWindow : Window
             "AGENT WORKFORCE STUDIO",
             "Create persistent bounded agents and deterministic acyclic workflows. Agents inherit no tool, project, knowledge, process or network authority; every capability remains explicit and fail-closed."));
 
+        // The inputs and the trace are rebuilt from their previous boxes on every refresh of the
+        // Work panel, so what the user typed and what a run wrote stay on screen.
         var agentCard = NewCard();
         var agentStack = new StackPanel();
         agentStack.Children.Add(Label("CREATE / UPDATE AGENT", 18, true));
-        _agentIdInput = new TextBox { Text = "agent.local.worker", Margin = new Thickness(0, 6, 0, 4) };
-        _agentNameInput = new TextBox { Text = "Local Worker", Margin = new Thickness(0, 4, 0, 4) };
+        _agentIdInput = new TextBox { Text = _agentIdInput?.Text ?? "agent.local.worker", Margin = new Thickness(0, 6, 0, 4) };
+        _agentNameInput = new TextBox { Text = _agentNameInput?.Text ?? "Local Worker", Margin = new Thickness(0, 4, 0, 4) };
         _agentInstructionsInput = new TextBox
         {
-            Text = "Perform the assigned task using only bounded SYRINEX-AI context and return a concise work product.",
+            Text = _agentInstructionsInput?.Text ?? "Perform the assigned task using only bounded SYRINEX-AI context and return a concise work product.",
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             MinHeight = 80,
@@ -38,32 +40,32 @@ public partial class MainWindow : Window
         };
         _agentToolsInput = new TextBox
         {
-            Text = string.Empty,
+            Text = _agentToolsInput?.Text ?? string.Empty,
             Margin = new Thickness(0, 4, 0, 4),
             ToolTip = "Comma-separated qualified SYRINEX-AI tool IDs. Empty means no tools."
         };
         _agentRequiresProjectInput = new CheckBox
         {
             Content = "Require an explicitly connected project",
-            IsChecked = false,
+            IsChecked = _agentRequiresProjectInput?.IsChecked ?? false,
             Margin = new Thickness(0, 6, 0, 2)
         };
         _agentUsesKnowledgeInput = new CheckBox
         {
             Content = "Require admitted local knowledge",
-            IsChecked = false,
+            IsChecked = _agentUsesKnowledgeInput?.IsChecked ?? false,
             Margin = new Thickness(0, 2, 0, 6)
         };
         _agentAuthorityProfileInput = new TextBox
         {
-            Text = "explicit-user-approval",
+            Text = _agentAuthorityProfileInput?.Text ?? "explicit-user-approval",
             Margin = new Thickness(0, 4, 0, 4),
             ToolTip = "Bounded authority-profile identifier. This label does not grant authority by itself."
         };
-        _agentMaxStepsInput = new TextBox { Text = "8", Margin = new Thickness(0, 4, 0, 4) };
+        _agentMaxStepsInput = new TextBox { Text = _agentMaxStepsInput?.Text ?? "8", Margin = new Thickness(0, 4, 0, 4) };
         _agentMaxDurationInput = new TextBox
         {
-            Text = "120",
+            Text = _agentMaxDurationInput?.Text ?? "120",
             Margin = new Thickness(0, 4, 0, 4),
             ToolTip = "Per-agent maximum duration in seconds."
         };
@@ -93,17 +95,17 @@ public partial class MainWindow : Window
         var workflowCard = NewCard();
         var workflowStack = new StackPanel();
         workflowStack.Children.Add(Label("WORKFLOW BUILDER", 18, true));
-        _workflowIdInput = new TextBox { Text = "workflow.local.team", Margin = new Thickness(0, 6, 0, 4) };
+        _workflowIdInput = new TextBox { Text = _workflowIdInput?.Text ?? "workflow.local.team", Margin = new Thickness(0, 6, 0, 4) };
         _workflowAgentsInput = new TextBox
         {
-            Text = "agent.local.worker",
+            Text = _workflowAgentsInput?.Text ?? "agent.local.worker",
             Margin = new Thickness(0, 4, 0, 4),
             ToolTip = "Comma-separated existing agent IDs. Agents are linked in deterministic handoff order."
         };
         _workflowApprovalInput = new CheckBox
         {
             Content = "Require human approval before the first agent executes",
-            IsChecked = true,
+            IsChecked = _workflowApprovalInput?.IsChecked ?? true,
             Margin = new Thickness(0, 6, 0, 8)
         };
         workflowStack.Children.Add(Body("Workflow ID"));
@@ -123,7 +125,7 @@ public partial class MainWindow : Window
         monitorStack.Children.Add(Label("RUN MONITOR", 18, true));
         _workforceRunInput = new TextBox
         {
-            Text = "Summarize the assigned bounded task.",
+            Text = _workforceRunInput?.Text ?? "Summarize the assigned bounded task.",
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             MinHeight = 70,
@@ -131,6 +133,7 @@ public partial class MainWindow : Window
         };
         _workforceTraceOutput = new TextBox
         {
+            Text = _workforceTraceOutput?.Text ?? string.Empty,
             IsReadOnly = true,
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,

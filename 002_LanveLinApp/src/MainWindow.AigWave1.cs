@@ -147,9 +147,11 @@ public partial class MainWindow
                 // this form can edit only the endpoint and the credential reference.
                 ExtensionConfiguration updated = _extensionLifecycle.Configure(extension.Id, extension.DisplayName, extension.Kind, target, extension.LoopbackOnly, reference, "Configured by user; physical protocol qualification and authority remain pending.");
                 Status.Text = updated.DisplayName + " configured • not qualified or enabled";
-                // The panels are rebuilt from _extensionLifecycle so the card reflects the new
-                // state; this also replaces the card that raised this click.
+                // The Work and Privacy panels and the Settings page that holds this card are rebuilt
+                // from _extensionLifecycle, so the card reflects the new state; this also replaces
+                // the card that raised this click.
                 RefreshCapabilityAndGuardExperience();
+                RefreshSettingsExperience();
             }
             catch (Exception ex)
             {
@@ -162,7 +164,7 @@ public partial class MainWindow
         var disable = new Button { Content = "Disable", MinWidth = 90, Background = FindResource("Theme.Danger") as Brush };
         disable.Click += (_, _) =>
         {
-            try { _extensionLifecycle.Disable(extension.Id); Status.Text = extension.DisplayName + " disabled"; RefreshCapabilityAndGuardExperience(); }
+            try { _extensionLifecycle.Disable(extension.Id); Status.Text = extension.DisplayName + " disabled"; RefreshCapabilityAndGuardExperience(); RefreshSettingsExperience(); }
             catch (Exception ex) { Status.Text = OutputSecurityRedactor.Redact(ex.Message); }
         };
         row.Children.Add(disable);
