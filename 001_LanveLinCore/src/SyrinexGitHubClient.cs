@@ -92,7 +92,13 @@ public sealed class SyrinexGitHubClient(HttpClient http, ConnectedProviderCreden
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/vnd.github+json"));
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         request.Headers.Add("X-GitHub-Api-Version", "2022-11-28");
-        return await ReadAsync(request, ct);
+        try { return await ReadAsync(request, ct); }
+        catch (UnauthorizedAccessException)
+        {
+            // GitHub refused the stored token: it is removed, so the next call signs in again.
+            await vault.DeleteAsync(registration.TokenReference, CancellationToken.None);
+            throw;
+        }
     }
 
     private async Task<JsonDocument> ReadAsync(HttpRequestMessage request, CancellationToken ct)

@@ -107,7 +107,46 @@ public partial class MainWindow
             _projectChangeSetPanel.Children.Add(Mono(file.RelativePath));
             _projectChangeSetPanel.Children.Add(new TextBox { Text = file.ProposedContent, IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MaxHeight = 180, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         }
+        _projectChangeSetPanel.Children.Add(StudioButton("Apply change set", (_, _) => ApplyPendingProjectChangeSet()));
         _projectChangeSetPanel.Children.Add(StudioButton("Discard change set", (_, _) => { _pendingChangeSet = null; _projectChangeSetPanel.Children.Clear(); _projectChangeSetPanel.Visibility = Visibility.Collapsed; }));
+    }
+
+    /// <summary>
+    /// Writes the reviewed change set into the project it was made for, each file under its own
+    /// ProjectGuard approval and receipt; a denial or failure stops the apply and keeps the set.
+    /// </summary>
+    private void ApplyPendingProjectChangeSet()
+    {
+        if (_pendingChangeSet is not { } changeSet || _active is not null || _projectChangeSetPanel is null) return;
+        if (_project is null || !string.Equals(_project.Guard.Root, changeSet.ProjectRoot, StringComparison.OrdinalIgnoreCase))
+        {
+            Status.Text = "Open the Project this change set was made for before applying it.";
+            return;
+        }
+        foreach (var file in changeSet.Files)
+        {
+            (AuthorityRequest Request, AuthorityDecision Decision, AuthorityGrant Grant, DateTimeOffset At)? action = null;
+            try
+            {
+                var target = _project.Guard.ResolveInside(file.RelativePath);
+                action = BeginExplicitUserAction(File.Exists(target) ? AuthorityOperation.Replace : AuthorityOperation.Create, "project-change-file", target, _project.Guard.Root,
+                    "Write the reviewed proposed content of " + file.RelativePath + " into the active Project.");
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                File.WriteAllText(target, file.ProposedContent);
+                CompleteExplicitUserAction(action.Value, "SUCCESS");
+            }
+            catch (OperationCanceledException) { Status.Text = "Change set apply denied at " + file.RelativePath + "; the set stays for review."; return; }
+            catch (Exception ex)
+            {
+                if (action is not null) CompleteExplicitUserAction(action.Value, "FAILED");
+                Status.Text = "Change set apply stopped at " + file.RelativePath + ": " + OutputSecurityRedactor.Redact(ex.Message);
+                return;
+            }
+        }
+        _pendingChangeSet = null; _projectChangeSetPanel.Children.Clear(); _projectChangeSetPanel.Visibility = Visibility.Collapsed;
+        ProjectTree.ItemsSource = _project.Snapshot().Items.Select(x => (x.IsDirectory ? "▸ " : "  ") + x.RelativePath).ToArray();
+        Status.Text = $"Change set applied • {changeSet.Files.Count} file(s) written";
+        PublishActivity(ActivityKind.Project, ActivitySeverity.Success, "Change set applied", $"{changeSet.Files.Count} reviewed file(s) were written into the Project.");
     }
 
     /// <summary>Opens the section the profile's startup behaviour names.</summary>

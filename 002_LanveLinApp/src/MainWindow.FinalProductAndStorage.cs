@@ -92,7 +92,9 @@ public partial class MainWindow
         try
         {
             // The _active token is used here because BeginOperation above set _active. The earlier
-            // check only ensured no other operation was running.
+            // check only ensured no other operation was running. Without a stored token the
+            // device sign-in runs first, under the network approval already taken.
+            await SignInToGitHubAsync(config, _active.Token);
             var url = await _finalGitHub.CreatePullRequestAsync(
                 config,
                 owner,

@@ -162,6 +162,11 @@ public sealed class ArtifactsGitTests : IDisposable
         var url = await client.CreatePullRequestAsync(registration, "octo", "app", "Reviewed change", "feature", "main", "body", _ct);
         Assert.Equal(new Uri(address, "octo/app/pull/1"), url);
         Assert.Equal("GITHUB_REQUEST_FAILED_404", (await Assert.ThrowsAsync<HttpRequestException>(() => client.CreatePullRequestAsync(registration, "octo", "missing", "t", "feature", "main", "b", _ct))).Message);
+
+        // A token that GitHub refuses is deleted, so the next attempt signs in again.
+        await vault.StoreAsync(registration.TokenReference, "gho_revoked", _ct);
+        Assert.Equal("GITHUB_SIGN_IN_REQUIRED", (await Assert.ThrowsAsync<UnauthorizedAccessException>(() => client.CreatePullRequestAsync(registration, "octo", "app", "t", "feature", "main", "b", _ct))).Message);
+        Assert.False(await vault.ExistsAsync(registration.TokenReference, _ct));
     }
 
     private static string Git(string dir, params string[] args)
