@@ -85,7 +85,8 @@ public partial class MainWindow
         if (_activityPanel is not null) return;
         _activityPanel = new StackPanel();
         ActivityView.Content = _activityPanel;
-        if (_activity.RecoveryCode is { } code) _recoveryCodes.Add("ACTIVITY_" + code);
+        // A clean load or a first start is no recovery; only a held or unreadable timeline is listed.
+        if (_activity.RecoveryCode is { } code && code is not ("STATE_LOADED" or "STATE_MISSING")) _recoveryCodes.Add("ACTIVITY_" + code);
         RefreshActivityExperience();
     }
 
@@ -121,7 +122,9 @@ public partial class MainWindow
         var dialog = new SaveFileDialog { Title = "Export " + title, FileName = title.Replace(' ', '-').ToLowerInvariant() + "." + extension, Filter = extension.ToUpperInvariant() + " file|*." + extension };
         if (dialog.ShowDialog(this) != true) return;
         var path = Path.GetFullPath(dialog.FileName);
-        var action = BeginExplicitUserAction(AuthorityOperation.FileWrite, "work-product-export", path, path, "Write the " + title + " export to the file chosen by the user.");
+        (AuthorityRequest Request, AuthorityDecision Decision, AuthorityGrant Grant, DateTimeOffset At) action;
+        try { action = BeginExplicitUserAction(AuthorityOperation.FileWrite, "work-product-export", path, path, "Write the " + title + " export to the file chosen by the user."); }
+        catch (OperationCanceledException) { Status.Text = title + " export denied"; return; }
         try
         {
             File.WriteAllText(path, content);

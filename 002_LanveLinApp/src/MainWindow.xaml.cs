@@ -157,6 +157,9 @@ namespace LanveLin.App
             var latestReceipt = _productAuthority.Receipts.LastOrDefault();
             var guardState = latestReceipt is null ? "none" : $"{latestReceipt.Operation} / {latestReceipt.Outcome} / {OutputSecurityRedactor.Redact(latestReceipt.EffectiveScope)}";
             var session = truth.Session;
+            // The report App.OnUnhandledException wrote, already redacted.
+            var lastErrorReport = System.IO.Path.Combine(SafeStore.Root, "last-error.txt");
+            var lastError = System.IO.File.Exists(lastErrorReport) ? System.IO.File.ReadAllText(lastErrorReport).Trim() : "none";
             var stateLabels = ProductionStateVocabulary.Project(session, _activeConversationId is not null);
             // The whole report goes through the redactor once more, even though some fields were
             // already redacted on their own.
@@ -172,7 +175,7 @@ namespace LanveLin.App
                 $"Hardware: {hardware.Architecture} • {hardware.LogicalProcessors} logical processors • {ram} GiB RAM • CPU backend", $"Product policy: SYRINEX PRIVATE-FIRST HYBRID • mode {SyrinexProductPolicy.CustomerLabel(_operatingMode)} • enabled external providers {ConnectedProviders.Items.Count(x => x.State == ConnectedProviderLifecycleState.ReadyForProduction)}",
                 $"Knowledge: {_index.DocumentCount} documents / {_index.Count} lines", $"History: {_history.Items.Count}/40", "Project: " + (_project is null ? "not connected" : "connected read-only"), "Workspace reconciliation: " + (_workspaceReconciliationCompleted ? "complete" : "pending"), $"Appearance: {_appearance.Theme} • effects {_appearance.EffectsMode} • reduced motion {_appearance.ReducedMotion}",
                 $"ProjectGuard receipts: {_productAuthority.Receipts.Count} • last {guardState}", $"Tools: {tq}/{tools.Count} qualified available", $"Agents: {aq}/{agents.Count} qualified available", $"Adapters: {dq}/{adapters.Count} qualified available",
-                "State recovery: " + string.Join(",",_recoveryCodes.Distinct()), "Data root: " + DisplayStateRoot(_stateStore.Root), "Local AI health: " + health.Overall.ToString().ToUpperInvariant() + " • " + string.Join(" | ", health.Components.Select(x => $"{x.DisplayName}={x.State.ToString().ToUpperInvariant()}")),
+                "State recovery: " + string.Join(",",_recoveryCodes.Distinct()), "Last stopped operation: " + lastError, "Data root: " + DisplayStateRoot(_stateStore.Root), "Local AI health: " + health.Overall.ToString().ToUpperInvariant() + " • " + string.Join(" | ", health.Components.Select(x => $"{x.DisplayName}={x.State.ToString().ToUpperInvariant()}")),
                 "Claims: bounded by qualification evidence" }));
             SyncProductionDiagnosticsText();
         }
