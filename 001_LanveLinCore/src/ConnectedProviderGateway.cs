@@ -86,8 +86,7 @@ public sealed class ConnectedProviderGateway(HttpClient http)
     {
         ConnectedProviderPolicy.Validate(provider);
         if (provider.State == ConnectedProviderLifecycleState.Staged) throw new InvalidOperationException("CONNECTED_PROVIDER_NOT_CONFIGURED");
-        var endpoint = provider.Endpoint.AbsoluteUri.EndsWith('/') ? provider.Endpoint : new Uri(provider.Endpoint.AbsoluteUri + "/");
-        using var request = new HttpRequestMessage(method, new Uri(endpoint, route));
+        using var request = new HttpRequestMessage(method, ConnectedProviderPolicy.RouteAddress(provider, route));
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await resolver.ResolveAsync(provider.CredentialReference, ct));
         if (body is not null) request.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
         return await http.SendAsync(request, streaming ? HttpCompletionOption.ResponseHeadersRead : HttpCompletionOption.ResponseContentRead, ct);

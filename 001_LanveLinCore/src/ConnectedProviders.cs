@@ -32,6 +32,10 @@ public static partial class ConnectedProviderPolicy
     private static Regex IdPattern() => Id;
     internal static Regex CredentialReferencePattern() => CredentialReference;
 
+    /// <summary>The address of one of the provider's API routes; the endpoint is a folder whether or not it was typed with its trailing slash.</summary>
+    public static Uri RouteAddress(ConnectedProviderConfiguration provider, string route) =>
+        new(provider.Endpoint.AbsoluteUri.EndsWith('/') ? provider.Endpoint : new Uri(provider.Endpoint.AbsoluteUri + "/"), route);
+
     /// <summary>Throws CONNECTED_PROVIDER_*_INVALID; https is required except on a loopback endpoint.</summary>
     public static void Validate(ConnectedProviderConfiguration value)
     {

@@ -80,8 +80,7 @@ public sealed class OpenAiImageArtifactProvider(ConnectedProviderConfiguration p
         var key = await resolver.ResolveAsync(provider.CredentialReference, ct);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(TimeSpan.FromSeconds(provider.TimeoutSeconds));
-        var endpoint = provider.Endpoint.AbsoluteUri.EndsWith('/') ? provider.Endpoint : new Uri(provider.Endpoint.AbsoluteUri + "/");
-        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(endpoint, "images/generations")) { Content = JsonContent.Create(new { model = imageModelId, prompt, n = 1 }) };
+        using var request = new HttpRequestMessage(HttpMethod.Post, ConnectedProviderPolicy.RouteAddress(provider, "images/generations")) { Content = JsonContent.Create(new { model = imageModelId, prompt, n = 1 }) };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
         using var response = await http.SendAsync(request, timeout.Token);
         if (!response.IsSuccessStatusCode) throw new HttpRequestException("IMAGE_PROVIDER_HTTP_" + (int)response.StatusCode);

@@ -209,9 +209,7 @@ public partial class MainWindow : Window
     }private void ConnectProject(string root, bool persist)
     {
         _project = new ProjectWorkspace(root);
-        var snapshot = _project.Snapshot();
-        ProjectTree.ItemsSource = snapshot.Items.Select(x => (x.IsDirectory ? "▸ " : "  ") + x.RelativePath).ToArray();
-        ProjectDetail.Text = $"{snapshot.RootName} • {snapshot.Items.Count} bounded entries • Git: {(snapshot.IsGitRepository ? "detected" : "not detected")}";
+        ShowProjectSnapshot(_project);
         if (persist)
         {
             _sessionActivation.ActivateExplicitProject();
@@ -219,6 +217,12 @@ public partial class MainWindow : Window
         }
         Status.Text = "Project connected read-only";
         PublishActivity(ActivityKind.Project, ActivitySeverity.Task, "Project connected", "A governed local project was connected read-only.");
+    }
+    private void ShowProjectSnapshot(ProjectWorkspace project)
+    {
+        var snapshot = project.Snapshot();
+        ProjectTree.ItemsSource = snapshot.Items.Select(x => (x.IsDirectory ? "▸ " : "  ") + x.RelativePath).ToArray();
+        ProjectDetail.Text = $"{snapshot.RootName} • {snapshot.Items.Count} bounded entries • Git: {(snapshot.IsGitRepository ? "detected" : "not detected")}";
     }
     /// <summary>
     /// Serializes the current index to the same file and validator that

@@ -144,7 +144,7 @@ public partial class MainWindow
             }
         }
         _pendingChangeSet = null; _projectChangeSetPanel.Children.Clear(); _projectChangeSetPanel.Visibility = Visibility.Collapsed;
-        ProjectTree.ItemsSource = _project.Snapshot().Items.Select(x => (x.IsDirectory ? "▸ " : "  ") + x.RelativePath).ToArray();
+        ShowProjectSnapshot(_project);
         Status.Text = $"Change set applied • {changeSet.Files.Count} file(s) written";
         PublishActivity(ActivityKind.Project, ActivitySeverity.Success, "Change set applied", $"{changeSet.Files.Count} reviewed file(s) were written into the Project.");
     }

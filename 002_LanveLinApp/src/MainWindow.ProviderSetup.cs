@@ -121,7 +121,7 @@ public partial class MainWindow
                 }
                 else if (role == SyrinexCapabilityRole.Embedding)
                 {
-                    using var call = new HttpRequestMessage(HttpMethod.Post, new Uri(provider.Endpoint.AbsoluteUri.EndsWith('/') ? provider.Endpoint : new Uri(provider.Endpoint.AbsoluteUri + "/"), "embeddings")) { Content = JsonContent.Create(new { model = modelId, input = "SYRINEX embedding qualification" }) };
+                    using var call = new HttpRequestMessage(HttpMethod.Post, ConnectedProviderPolicy.RouteAddress(provider, "embeddings")) { Content = JsonContent.Create(new { model = modelId, input = "SYRINEX embedding qualification" }) };
                     call.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await resolver.ResolveAsync(provider.CredentialReference, ct));
                     using var response = await si._providerSetupHttpClient.SendAsync(call, ct);
                     response.EnsureSuccessStatusCode();
