@@ -28,7 +28,7 @@ public async Task<string> GitReadAsync(string operation,CancellationToken ct)
 {
 // ArgumentList avoids shell parsing; core.fsmonitor=false stops repository config from launching
 // an fsmonitor hook.
-if(operation is not("status"or"diff-preview"))throw new InvalidDataException("GIT_OPERATION_BLOCKED");var psi=new ProcessStartInfo{FileName="git",WorkingDirectory=Guard.Root,RedirectStandardOutput=true,RedirectStandardError=true,UseShellExecute=false,CreateNoWindow=true};psi.ArgumentList.Add("-c");psi.ArgumentList.Add("core.fsmonitor=false");psi.ArgumentList.Add(operation);using var process=new Process{StartInfo=psi};
+if(operation is not("status"or"diff-preview"))throw new InvalidDataException("GIT_OPERATION_BLOCKED");var psi=new ProcessStartInfo{FileName="git",WorkingDirectory=Guard.Root,RedirectStandardOutput=true,RedirectStandardError=true,UseShellExecute=false,CreateNoWindow=true};psi.ArgumentList.Add("-c");psi.ArgumentList.Add("core.fsmonitor=false");psi.ArgumentList.Add(operation=="diff-preview"?"diff":operation);using var process=new Process{StartInfo=psi};
 using var linked=CancellationTokenSource.CreateLinkedTokenSource(ct);
 if(!process.Start())throw new InvalidOperationException("GIT_PROCESS_START_FAILED");
 try

@@ -14,7 +14,7 @@ public sealed class FoundationTests : IDisposable
         new(id, new DateTimeOffset(2026, 1, 1, 0, minute, 0, TimeSpan.Zero), ActivityKind.Chat, ActivitySeverity.Info, "  Turn \n finished ", detail, null);
 
     [Fact]
-    public async Task ProjectWorkspace_lists_breadth_first_previews_inside_and_reads_git_status_only()
+    public async Task ProjectWorkspace_lists_breadth_first_previews_inside_and_reads_git_status_and_diff_only()
     {
         string project = Path.Combine(_root, "project");
         Directory.CreateDirectory(Path.Combine(project, "a", "deep"));
@@ -33,6 +33,9 @@ public sealed class FoundationTests : IDisposable
         Assert.Equal("PROJECT_PATH_OUTSIDE_ROOT", Assert.Throws<UnauthorizedAccessException>(() => workspace.Preview("../outside.txt")).Message);
 
         Assert.Contains("readme.md", await workspace.GitReadAsync("status", CancellationToken.None));
+        Git(project, "add", "readme.md");
+        File.WriteAllText(Path.Combine(project, "readme.md"), "hello changed");
+        Assert.Contains("+hello changed", await workspace.GitReadAsync("diff-preview", CancellationToken.None));
         Assert.Equal("GIT_OPERATION_BLOCKED", (await Assert.ThrowsAsync<InvalidDataException>(() => workspace.GitReadAsync("commit", CancellationToken.None))).Message);
     }
 
