@@ -42,8 +42,8 @@ public partial class MainWindow : Window
             var hardware = new HardwareProfiler().Capture();
             var receipt = await new ModelAdmissionService(registry, providers).AdmitAsync(
                 "model.chat.qwen3-8b", source, hardware, _active!.Token);
-            // A refused model and a held model both end up in the general catch below. That catch
-            // clears _model and deletes model-v2.json, so any earlier admission is dropped.
+            // A refused model and a held model both end up in the general catch below. Before
+            // readDone nothing in the store was touched, so any earlier admission is kept.
             if (receipt.Outcome == ModelAdmissionOutcome.Refused) throw new InvalidDataException(receipt.ReasonCode);
             if (receipt.Outcome == ModelAdmissionOutcome.Held) throw new InvalidOperationException(receipt.ReasonCode);
             // The read receipt is closed before the write receipt is opened, so the two actions
@@ -109,10 +109,10 @@ public partial class MainWindow : Window
         catch (Exception exception)
         {
             if (!readDone && readAction is not null) CompleteExplicitUserAction(readAction.Value, "FAILED");
-            _model = null;
-            // This also runs when the failure comes after a successful import. The stored copy
-            // stays in ModelRoot, but it is no longer registered.
-            _stateStore.Delete("model-v2.json");
+            // Only a failure once the store import began unregisters the model, including one
+            // after a successful import: the stored copy stays in ModelRoot, but it is no longer
+            // registered.
+            if (readDone) { _model = null; _stateStore.Delete("model-v2.json"); }
             Status.Text = "Model held or refused";
             SetupDetail.Text = DiagnosticRedactor.Redact(exception.Message);
         }
@@ -319,6 +319,7 @@ public partial class MainWindow : Window
             });
             _recoveryCodes.Add("CHAT_MODEL_RECONCILE_MISSING");
             Status.Text = "Registered chat model is missing — select it again";
+            RefreshAll();
             return;
         }
         var readAction = default((AuthorityRequest Request, AuthorityDecision Decision, AuthorityGrant Grant, DateTimeOffset Receipt)?);
