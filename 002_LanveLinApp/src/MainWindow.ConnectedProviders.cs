@@ -111,13 +111,14 @@ namespace LanveLin.App
         }
         /// <summary>
         /// Second stage of the send: the prompt and the busy check are read again because this
-        /// overload can be reached without the one-argument handler. Refusals before BeginChatTurn
-        /// only set Status, so no transcript entry, authority record or network call exists yet.
+        /// overload can be reached without the one-argument handler, and a send still awaiting its
+        /// project evidence counts as busy. Refusals before BeginChatTurn only set Status, so no
+        /// transcript entry, authority record or network call exists yet.
         /// </summary>
         private async void SendConnectedProduct_Click(object sender, RoutedEventArgs e, SyrinexRoutePlan route)
         {
             var prompt = Prompt.Text.Trim();
-            if (prompt.Length == 0 || _active is not null) return;
+            if (prompt.Length == 0 || _active is not null || _projectEvidencePending) return;
             if (!EnsureContextIntakeReadyForSend()) return;
             ConnectedProviderConfiguration provider;
             try { provider = ProviderForRoute(route); }
@@ -136,7 +137,11 @@ namespace LanveLin.App
                 if (_project is null) { Status.Text = "Open a Project before using this Work Mode."; return; }
                 var projectRetrieval = new ProjectWorkspaceRetrievalProvider(_project, 240); IWorkspaceRetrievalProvider candidate = projectRetrieval;
                 if (_contextIntake.Count > 0) candidate = _contextIntake.WrapRetrieval(candidate);
-                var candidates = await candidate.RetrieveAsync(prompt, 5, CancellationToken.None);
+                IReadOnlyList<Citation> candidates;
+                _projectEvidencePending = true;
+                try { candidates = await candidate.RetrieveAsync(prompt, 5, CancellationToken.None); }
+                catch (Exception ex) { Status.Text = "Project evidence unavailable: " + OutputSecurityRedactor.Redact(ex.Message); return; }
+                finally { _projectEvidencePending = false; }
                 if (candidates.Count == 0)
                 {
                     Status.Text = "No bounded Project evidence matched this request; external Project/Build routing was not sent.";

@@ -84,6 +84,7 @@ public partial class MainWindow : Window
     private bool _fullProductRecoveryComplete;
     private bool _followUpDispatchScheduled;
     private bool _sendRouteBound;
+    private bool _projectEvidencePending;
     private bool _shutdown;
     private bool _sidebarCollapsed;
     private bool _contextRailOverlayOpen;
