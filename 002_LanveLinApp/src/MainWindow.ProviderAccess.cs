@@ -76,7 +76,7 @@ public partial class MainWindow
                 status.Text=receipt.Status == "QUALIFIED"
                     ? "Connection qualified for Ask / FAST_WORKER. Research and coding roles require separate role qualification."
                     : "Qualification did not complete.";
-                si.PublishActivity(ActivityKind.Runtime,ActivitySeverity.Success,"Provider qualified",configuration.DisplayName+" passed protocol/runtime qualification.");
+                if(receipt.Status=="QUALIFIED")si.PublishActivity(ActivityKind.Runtime,ActivitySeverity.Success,"Provider qualified",configuration.DisplayName+" passed protocol/runtime qualification.");
                 si.RefreshIntelligenceAndConnections();
             }catch(Exception error){status.Text="Provider test failed: "+OutputSecurityRedactor.Redact(error.Message);si.PublishActivity(ActivityKind.Runtime,ActivitySeverity.Error,"Provider test failed",OutputSecurityRedactor.Redact(error.Message));}
         }
