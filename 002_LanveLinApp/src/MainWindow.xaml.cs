@@ -92,8 +92,19 @@ namespace LanveLin.App
         void RouteSelector_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (RouteSelector.SelectedItem is not RouteChoice choice) return;
+            var (auto, providerId, modelId) = (_routeSelectionAuto, _selectedRouteProviderId, _selectedRouteModelId);
             try { SelectRoute(choice.ProviderId, choice.ModelId, choice.Auto); PersistFullProductPreferences(); Status.Text = choice.Auto ? "Routing: Auto • local only unless an external route is explicitly selected" : "Routing: " + choice.Label; }
-            catch (Exception error) { Status.Text = "Route selection refused: " + OutputSecurityRedactor.Redact(error.Message); RefreshRouteSelector(); }
+            // A refused choice gives back the route it replaced: with the selection cleared, the
+            // refresh selects that route from the route fields instead of the refused choice, and
+            // is not handled here again.
+            catch (Exception error)
+            {
+                Status.Text = "Route selection refused: " + OutputSecurityRedactor.Redact(error.Message);
+                (_routeSelectionAuto, _selectedRouteProviderId, _selectedRouteModelId) = (auto, providerId, modelId);
+                RouteSelector.SelectionChanged -= RouteSelector_SelectionChanged;
+                try { RouteSelector.SelectedItem = null; RefreshRouteSelector(); }
+                finally { RouteSelector.SelectionChanged += RouteSelector_SelectionChanged; }
+            }
         }
         void ConfigureSyrinexOrb()
         {
