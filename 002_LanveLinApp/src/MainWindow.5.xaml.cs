@@ -51,9 +51,9 @@ public partial class MainWindow : Window
             _pendingProjectState?.RootPath,
             _pendingKnowledgeState?.Documents?.Count ?? 0,
             _pendingKnowledgeState?.Documents?.Sum(x => x.LineCount) ?? 0);
-        // With nothing to offer, no dialog is shown and the session starts empty; returning false
-        // tells the caller no preserved workspace was activated.
-        if (!summary.HasAnything)
+        // With nothing to offer, not even a saved conversation, no dialog is shown and the session
+        // starts empty; returning false tells the caller no preserved workspace was activated.
+        if (!summary.HasAnything && _conversations.Items.Count == 0)
         {
             _sessionActivation.StartEmpty();
             _project = null;
@@ -129,8 +129,8 @@ public partial class MainWindow : Window
                 fullRoot,
                 "Activate the preserved project selected by the user during workspace reconciliation.");
             ConnectProject(fullRoot, false);
-            CompleteExplicitUserAction(action.Value, "RESTORED_BY_USER_CHOICE");
             completed = true;
+            CompleteExplicitUserAction(action.Value, "RESTORED_BY_USER_CHOICE");
         }
         catch (OperationCanceledException)
         {
