@@ -195,9 +195,9 @@ public partial class MainWindow : Window
         try
         {
             var item=_contextIntake.Get(id).Item;
-            // A missing content hash shows as "not available". The vision line is shown as
-            // unavailable only when vision is required and missing.
-            var text=string.Join(Environment.NewLine,new[]{item.DisplayName,"Kind: "+item.Kind,"State: "+item.State,"Bytes: "+item.Bytes,"Provenance: "+item.Provenance,"Content SHA-256: "+(item.ContentSha256??"not available"),item.RequiresVision&&!item.VisionAvailable?"Vision: unavailable in current route":"Vision: not required"});
+            // A missing content hash shows as "not available". The vision line says whether a
+            // required vision is available in the current route.
+            var text=string.Join(Environment.NewLine,new[]{item.DisplayName,"Kind: "+item.Kind,"State: "+item.State,"Bytes: "+item.Bytes,"Provenance: "+item.Provenance,"Content SHA-256: "+(item.ContentSha256??"not available"),!item.RequiresVision?"Vision: not required":item.VisionAvailable?"Vision: available in current route":"Vision: unavailable in current route"});
             // The whole summary is redacted, because display names and provenance can contain
             // paths.
             MessageBox.Show(this,OutputSecurityRedactor.Redact(text),"SYRINEX request context",MessageBoxButton.OK,MessageBoxImage.Information);

@@ -90,6 +90,7 @@ namespace LanveLin.App
                 // side-effect tool from this path. The scope is "project:" plus the guard root, or
                 // null when no project is open.
                 var trace=await _workforce.RunAsync(workflow.Id,input,_project==null?null:"project:"+_project.Guard.Root,_index.DocumentCount>0,RunWorkforceModelNodeAsync,(_,_)=>Task.FromResult(false),_active.Token);
+                latestOutput=trace.Steps.LastOrDefault(x=>!string.IsNullOrWhiteSpace(x.Output))?.Output;
                 string result=trace.State==WorkflowRunState.Succeeded?"SUCCESS":trace.State==WorkflowRunState.Cancelled?"CANCELLED":"FAILED";
                 // The network action is closed before the process action, which is the reverse of
                 // the order the two were opened in. The catch blocks keep the same order.
